@@ -1,0 +1,19 @@
+using BepInEx.Configuration;
+
+namespace Peakle;
+
+internal class HostSetting
+{
+    public readonly BepInEx.Configuration.ConfigEntry<float> Entry;
+    public readonly int Index;
+    public HostSetting(BepInEx.Configuration.ConfigEntry<float> entry, int index)
+    {
+        Entry = entry;
+        Index = index;
+    }
+
+    /// <summary>
+    /// Read through HostSettings.Get rather than from Entry directly.
+    /// </summary>
+    public float Value => HostSettings.Get(this);
+}
