@@ -35,3 +35,13 @@ static class Character_AddForceAtPosition
         if (mass > 0) hands.AddWorldPush(net / mass);
     }
 }
+
+/// <summary>Every character gets hands, on the GameObject that holds its Character and PhotonView.</summary>
+[HarmonyPatch(typeof(Character), nameof(Character.Awake))]
+static class Character_Awake
+{
+    static void Postfix(Character __instance)
+    {
+        if (__instance.GetComponent<PeakleHands>() == null) __instance.gameObject.AddComponent<PeakleHands>();
+    }
+}

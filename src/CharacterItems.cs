@@ -77,7 +77,7 @@ static class CharacterAfflictions_UpdateWeight
             var slot = character.player.GetItemSlot(slotId);
             // Only backpacks in slots 0 and 250 are looked into.
             if (slot == null || slot.IsEmpty() || !(slot.prefab is Backpack)) continue;
-            if (!slot.data.TryGetDataEntry(DataEntryKey.BackpackData, out BackpackData data)) continue;
+            if (!slot.data.TryGetDataEntry(DataEntryKey.ItemSlots, out BackpackData data)) continue;
             foreach (var bagSlot in data.itemSlots)
                 if (bagSlot != null && !bagSlot.IsEmpty()) extra += bagSlot.prefab.CarryWeight;
         }
