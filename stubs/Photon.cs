@@ -1,0 +1,242 @@
+// Stand-in for Photon PUN 2 (views, RPCs, rooms, network instantiate) and Photon's Hashtable, written for this project's build.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace ExitGames.Client.Photon
+{
+    // A missing key reads as null instead of throwing.
+    public class Hashtable : Dictionary<object, object>
+    {
+        public new object this[object key] { get => TryGetValue(key, out var v) ? v : null; set => base[key] = value; }
+    }
+}
+
+namespace Photon.Realtime
+{
+    public class Player
+    {
+        public int ActorNumber { get; internal set; }
+        public readonly bool IsLocal;
+        public string NickName { get; set; }
+        public bool IsMasterClient => PhotonNetwork.MasterClient == this;
+
+        internal Player(int actorNumber, bool isLocal) { ActorNumber = actorNumber; IsLocal = isLocal; NickName = $"Scout {actorNumber}"; }
+
+        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
+    }
+
+    public class Room
+    {
+        public string Name { get; }
+        public Hashtable CustomProperties { get; } = new();
+
+        internal Room(string name) => Name = name;
+
+        // Merged and readable at once; a null value removes the key.
+        public bool SetCustomProperties(Hashtable propertiesToSet)
+        {
+            if (propertiesToSet == null) return false;
+            foreach (var (key, value) in propertiesToSet)
+                if (value == null) CustomProperties.Remove(key);
+                else CustomProperties[key] = value;
+            return true;
+        }
+    }
+}
+
+namespace Photon.Pun
+{
+    // Inside the namespace so Photon's Player wins over the game's global Player.
+    using Photon.Realtime;
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class PunRPC : Attribute { }
+
+    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+
+    public class PhotonView : MonoBehaviour
+    {
+        static readonly Dictionary<int, PhotonView> views = new();
+        static readonly Dictionary<Type, MethodInfo[]> rpcMethods = new();
+        static int lastId;
+        int viewId;
+        Player owner;
+
+        public object[] InstantiationData { get; set; }
+
+        public int ViewID
+        {
+            get => viewId;
+            set { Unregister(); viewId = value; lastId = Math.Max(lastId, value); if (value != 0) views[value] = this; }
+        }
+
+        // No owner set means the local player. stand-in: settable (the real one changes through ownership transfer).
+        public Player Owner { get => owner ?? PhotonNetwork.LocalPlayer; set => owner = value; }
+        public int OwnerActorNr { get => Owner.ActorNumber; set => owner = PhotonNetwork.FindPlayer(value); } // stand-in: settable
+        public bool IsMine => Owner.IsLocal;
+
+        void Awake()
+        {
+            // A copy made by Object.Instantiate carries the original's id; it gets its own.
+            if (viewId != 0 && views.TryGetValue(viewId, out var other) && !ReferenceEquals(other, this) && other != null) viewId = 0;
+            ViewID = viewId == 0 ? AllocateViewID() : viewId;
+        }
+
+        internal static int AllocateViewID() => lastId + 1;
+        void OnDestroy() => Unregister();
+        void Unregister() { if (views.TryGetValue(viewId, out var v) && ReferenceEquals(v, this)) views.Remove(viewId); }
+
+        public static PhotonView Find(int viewID) => views.TryGetValue(viewID, out var v) && v != null ? v : null;
+        public static PhotonView Get(Component component) => component == null ? null : component.GetComponentInParent<PhotonView>(true);
+
+        // There is only this client: All runs here at once, Others reaches nobody, MasterClient runs here only when we are master.
+        public void RPC(string methodName, RpcTarget target, params object[] parameters)
+        {
+            if (target is RpcTarget.Others or RpcTarget.OthersBuffered) return;
+            if (target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient) return;
+            // Runs the [PunRPC] method of that name taking these arguments on every component of this GameObject.
+            var args = parameters ?? Array.Empty<object>();
+            var found = false;
+            foreach (var component in GetComponents<MonoBehaviour>())
+            {
+                if (component == null) continue;
+                foreach (var method in RpcMethods(component.GetType()))
+                {
+                    if (method.Name != methodName) continue;
+                    var call = Arguments(method.GetParameters(), args);
+                    if (call == null) continue;
+                    found = true;
+                    try { method.Invoke(component, call); }
+                    catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+                    break;
+                }
+            }
+            if (!found) Console.Error.WriteLine($"PhotonView {viewId} ({name}): no [PunRPC] {methodName} taking {args.Length} argument(s)");
+        }
+
+        // Instance methods with [PunRPC], public or not, declared on the type or any base type.
+        static MethodInfo[] RpcMethods(Type type)
+        {
+            if (rpcMethods.TryGetValue(type, out var cached)) return cached;
+            var list = new List<MethodInfo>();
+            for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                list.AddRange(t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .Where(m => m.IsDefined(typeof(PunRPC), true)));
+            return rpcMethods[type] = list.ToArray();
+        }
+
+        // Matches by count and converts each value; null when they don't fit.
+        static object[] Arguments(ParameterInfo[] ps, object[] args)
+        {
+            if (ps.Length != args.Length) return null;
+            var call = new object[ps.Length];
+            for (var i = 0; i < args.Length; i++)
+                if (!TryConvert(args[i], ps[i].ParameterType, out call[i])) return null;
+            return call;
+        }
+
+        // Same type (arrays too) as is; numbers convert to the parameter's numeric or enum type (e.g. int -> byte).
+        static bool TryConvert(object value, Type type, out object result)
+        {
+            result = value;
+            if (value == null) return !type.IsValueType;
+            if (type.IsInstanceOfType(value)) return true;
+            if (value is not IConvertible || value is string) return false;
+            try
+            {
+                if (type.IsEnum) { result = Enum.ToObject(type, value); return true; }
+                if (!type.IsPrimitive && type != typeof(decimal)) return false;
+                result = Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
+                return true;
+            }
+            catch (Exception e) when (e is InvalidCastException or OverflowException or ArgumentException) { return false; }
+        }
+    }
+
+    public static class PhotonNetwork
+    {
+        static readonly Player local = new(1, true);
+        static readonly List<Player> remotes = new();
+        static readonly Dictionary<string, GameObject> prefabs = new();
+        static Player master;
+
+        public static bool OfflineMode { get; set; }
+        public static Room CurrentRoom { get; private set; }
+        public static bool InRoom => CurrentRoom != null;
+        public static Player LocalPlayer => local;
+        // Outside a room we count as master.
+        public static Player MasterClient => master ?? local;
+        public static bool IsMasterClient => MasterClient == local;
+
+        // stand-in: a room we create (we are master, actor 1). Each room starts with no other players.
+        public static bool CreateRoom(string roomName) => Enter(roomName, false);
+
+        // stand-in: a room someone else made: actor 1 is master, we are actor 2.
+        public static bool JoinRoom(string roomName) => Enter(roomName, true);
+
+        public static bool LeaveRoom(bool becomeInactive = true)
+        {
+            if (!InRoom) return false;
+            (CurrentRoom, master, local.ActorNumber) = (null, null, 1);
+            remotes.Clear();
+            return true;
+        }
+
+        static bool Enter(string roomName, bool joined)
+        {
+            LeaveRoom();
+            local.ActorNumber = joined ? 2 : 1;
+            master = joined ? Remote(1) : null;
+            CurrentRoom = new Room(roomName);
+            return true;
+        }
+
+        // stand-in: another client's player (owner of another scout's views); never local, never master.
+        public static Player AddRemotePlayer() => Remote(remotes.Select(p => p.ActorNumber).Append(local.ActorNumber).Max() + 1);
+
+        internal static Player FindPlayer(int actorNumber)
+            => actorNumber == local.ActorNumber ? local : remotes.FirstOrDefault(p => p.ActorNumber == actorNumber) ?? Remote(actorNumber);
+
+        static Player Remote(int actorNumber)
+        {
+            var player = new Player(actorNumber, false);
+            remotes.Add(player);
+            return player;
+        }
+
+        // stand-in: makes a prefab spawnable by name (the game's prefab pool).
+        public static void RegisterPrefab(string name, GameObject prefab) => prefabs[name] = prefab;
+
+        // Clones the registered prefab; its views get new ids and us as owner, then it is activated.
+        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
+        {
+            if (!prefabs.TryGetValue(prefabName, out var prefab) || prefab == null)
+                throw new ArgumentException($"PhotonNetwork.Instantiate: no prefab registered as '{prefabName}'");
+            // Copied inactive so the ids and owner are set before the clone's Awake.
+            var wasActive = prefab.activeSelf;
+            if (wasActive) prefab.SetActive(false);
+            var go = Object.Instantiate(prefab, position, rotation);
+            if (wasActive) prefab.SetActive(true);
+            foreach (var view in go.GetComponentsInChildren<PhotonView>(true))
+            {
+                view.ViewID = PhotonView.AllocateViewID();
+                view.Owner = local;
+                view.InstantiationData = data;
+            }
+            go.SetActive(true);
+            return go;
+        }
+
+        public static void Destroy(GameObject targetGo) => Object.Destroy(targetGo);
+        public static void Destroy(PhotonView targetView) => Object.Destroy(targetView.gameObject);
+        public static PhotonView GetPhotonView(int viewID) => PhotonView.Find(viewID);
+    }
+}
