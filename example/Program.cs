@@ -174,8 +174,8 @@ static class Program
 
         // The screen: every shown HUD image and text, and the prompts.
         foreach (var image in Object.FindObjectsByType<Image>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
-            if (image.isActiveAndEnabled && image.name.StartsWith("Peakle"))
-                Console.WriteLine($"hud: {image.name} fill {image.fillAmount:0.00} at {image.rectTransform.position}");
+            if (image.isActiveAndEnabled && $"{image.transform.parent.name}/{image.name}" is var name && name.Contains("Peakle"))
+                Console.WriteLine($"hud: {name} fill {image.fillAmount:0.00} colour {image.color} at {image.rectTransform.position}");
         foreach (var text in Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text))
                 Console.WriteLine($"text: {text.transform.parent.name}/{text.name}: {text.text}");

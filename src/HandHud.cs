@@ -86,7 +86,7 @@ internal static class HandHud
 
         // The per-bar colours come from the game's own bars, read once they exist.
         // Until then the rings go without them.
-        if (barAfflictions == null && ReadBar() && barAfflictions != null)
+        if (ReadBar() && barAfflictions != null)
         {
             // Non-null here because Build succeeded above.
             AddSegments(handLeft!);

@@ -57,6 +57,9 @@ public sealed class World : IDisposable
         MainCamera.Create();
         Scout = Character.Spawn(scoutAt ?? new Vector3(0f, 0f, 2.5f));
         Scout.refs.afflictions.hungerPerSecond = 0f;
+        // A key touched so the prompts start on the keyboard.
+        InputSystem.Press("<Keyboard>/escape");
+        InputSystem.Release("<Keyboard>/escape");
         Run(0.3f);
     }
 
