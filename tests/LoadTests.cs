@@ -27,3 +27,27 @@ public class LoadTests(Host host)
         Assert.Null(HandsOf.Get(bot));
     }
 }
+
+[Collection("host")]
+public class JoinTests(Host host)
+{
+    // The chosen hand is used only when its slot is empty, and once; a bot keeps the game's choice.
+    [Fact]
+    public void PickupChoiceFallsBackToTheGame()
+    {
+        using var world = new World();
+        ItemDatabase.TryGetItem("Apple", out var apple);
+        var player = world.Scout.player;
+        player.itemSlots[0].SetItem(apple, new ItemInstanceData());
+        world.Hands.pickupHand = PeakleHands.Left;
+        Assert.True(player.AddItem(apple.itemID, new ItemInstanceData(), out var slot));
+        Assert.Equal(1, slot.itemSlotID);
+        Assert.Equal(-1, world.Hands.pickupHand);
+
+        var bot = Character.Spawn(new UnityEngine.Vector3(3f, 0f, 0f), isBot: true);
+        bot.GetComponent<PeakleHands>().pickupHand = PeakleHands.Right;
+        Assert.True(bot.player.AddItem(apple.itemID, new ItemInstanceData(), out slot));
+        Assert.Equal(0, slot.itemSlotID);
+        Assert.True(bot.player.tempFullSlot.IsEmpty());
+    }
+}
