@@ -133,7 +133,7 @@ static class Program
             case ("shove", 4): scout.AddForce(new Vector3(F(w[1]), F(w[2]), F(w[3])), 0.8f, 1.2f); break;
             case ("blast", 4):
                 foreach (var c in Character.AllCharacters)
-                    c.photonView.RPC("RPCA_AddForceAtPosition", RpcTarget.All, (c.Center - V(w)).normalized * 1000f, V(w), 10f);
+                    c.photonView.RPC("RPCA_AddForceAtPosition", RpcTarget.All, (c.Center - V(w)).normalized * 50f, V(w), 10f);
                 break;
             case ("rain", 2): scout.data.slippy = Mathf.Clamp01(F(w[1])); break;
             case ("afflict", 2) when w[1] == "faster": scout.refs.afflictions.AddAffliction(new Affliction_FasterBoi()); break;

@@ -12,8 +12,8 @@ internal class WkBody
     // The model's fixed step rate, and its capsule in model metres.
     private const float StepRate = 50f;
     private const float Radius = 0.4f;
-    private const float StandHeight = 1.8f;
-    private const float CrouchHeight = 1.2f;
+    private const float StandHeight = 2f;
+    private const float CrouchHeight = 1.4f;
     // Kept between the capsule and what it touches, and how long a touch counts as "just now".
     private const float Skin = 0.01f;
     private const float TouchTime = 0.1f;
@@ -134,10 +134,10 @@ internal class WkBody
         bottom = position - Vector3.up * half;
     }
 
-    // Pushes the capsule out of anything it overlaps, from the nearest point of its axis.
+    // Pushes the capsule out of anything it overlaps, from the nearest point of its axis, to the skin's gap.
     private void Depenetrate()
     {
-        var radius = Radius * Scale;
+        var radius = Radius * Scale + Skin;
         Ends(out var top, out var bottom);
         foreach (var collider in Physics.OverlapCapsule(top, bottom, radius, Mask, QueryTriggerInteraction.Ignore))
         {

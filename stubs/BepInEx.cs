@@ -13,25 +13,21 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class BepInPlugin : Attribute
+    public class BepInPlugin(string GUID, string Name, string Version) : Attribute
     {
-        public string GUID { get; }
-        public string Name { get; }
-        public Version Version { get; }
-
-        public BepInPlugin(string GUID, string Name, string Version)
-            => (this.GUID, this.Name, this.Version) = (GUID, Name, System.Version.TryParse(Version, out var v) ? v : new Version(0, 0));
+        public string GUID { get; } = GUID;
+        public string Name { get; } = Name;
+        public Version Version { get; } = System.Version.TryParse(Version, out var v) ? v : new Version(0, 0);
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal init; }
-        public BaseUnityPlugin Instance { get; internal init; }
     }
 
     public static class Paths
     {
-        // stand-in: settable so tests can point it at a temporary folder.
+        // stand-in: settable.
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
     }
 
@@ -41,12 +37,12 @@ namespace BepInEx
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
 
-        // Everything comes from the class's [BepInPlugin], as the loader would set it up.
+        // Set up from the class's [BepInPlugin], as the loader would.
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute");
-            Info = new PluginInfo { Metadata = meta, Instance = this };
+            Info = new PluginInfo { Metadata = meta };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
@@ -57,7 +53,7 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        // Bound entries (add-only, so they keep bind order for the file) and the raw text of file keys nothing has bound.
+        // Bound entries (in bind order, for the file) and the raw text of file keys nothing has bound.
         readonly Dictionary<(string, string), ConfigEntryBase> entries = new();
         Dictionary<(string, string), string> orphans = new();
         readonly BepInPlugin owner;
@@ -67,9 +63,7 @@ namespace BepInEx.Configuration
         public bool SaveOnConfigSet { get; set; } = true;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
             (ConfigFilePath, owner) = (Path.GetFullPath(configPath), ownerMetadata);
             if (File.Exists(ConfigFilePath)) Reload();
@@ -112,7 +106,16 @@ namespace BepInEx.Configuration
         // Bound entries take the file's values (raising SettingChanged when they change); other keys are kept.
         public void Reload()
         {
-            var read = Read();
+            var read = new Dictionary<(string, string), string>();
+            var section = "";
+            foreach (var raw in File.Exists(ConfigFilePath) ? File.ReadAllLines(ConfigFilePath) : Array.Empty<string>())
+            {
+                var line = raw.Trim();
+                var eq = line.IndexOf('=');
+                if (line.StartsWith('#')) continue;
+                if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1].Trim();
+                else if (eq > 0) read[(section, line[..eq].Trim())] = line[(eq + 1)..].Trim();
+            }
             reloading = true;
             try
             {
@@ -123,30 +126,11 @@ namespace BepInEx.Configuration
             finally { reloading = false; }
         }
 
-        Dictionary<(string, string), string> Read()
-        {
-            var result = new Dictionary<(string, string), string>();
-            if (!File.Exists(ConfigFilePath)) return result;
-            var section = "";
-            foreach (var raw in File.ReadAllLines(ConfigFilePath))
-            {
-                var line = raw.Trim();
-                if (line.Length == 0 || line.StartsWith('#')) continue;
-                if (line.StartsWith('[') && line.EndsWith(']')) { section = line[1..^1].Trim(); continue; }
-                var eq = line.IndexOf('=');
-                if (eq <= 0) continue;
-                result[(section, line[..eq].Trim())] = line[(eq + 1)..].Trim();
-            }
-            return result;
-        }
-
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
             SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
             if (SaveOnConfigSet && !reloading) Save();
         }
-
-        internal static void Warn(string text) => new ManualLogSource("Config").LogWarning(text);
     }
 
     public sealed class ConfigDefinition
@@ -154,7 +138,7 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
 
-        // Names must survive a round trip through the file's "[Section]" and "Key = value" lines.
+        // Names must survive a round trip through the file.
         public ConfigDefinition(string section, string key) => (Section, Key) = (Check(section), Check(key));
 
         static string Check(string name) => name != null && name == name.Trim() && name.IndexOfAny(new[] { '=', '\n', '\r', '[', ']' }) < 0
@@ -163,20 +147,15 @@ namespace BepInEx.Configuration
         public override string ToString() => $"{Section}.{Key}";
     }
 
-    public class ConfigDescription
+    public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
         public static ConfigDescription Empty { get; } = new("");
-        public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
-
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-            => (Description, AcceptableValues) = (description ?? "", acceptableValues);
+        public string Description { get; } = description ?? "";
+        public AcceptableValueBase AcceptableValues { get; } = acceptableValues;
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -187,31 +166,25 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");
             (MinValue, MaxValue) = (minValue, maxValue);
         }
 
         public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
         public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
-        public override string ToDescriptionString()
-            => $"# Acceptable value range: From {ConfigText.Write(MinValue)} to {ConfigText.Write(MaxValue)}";
+        public override string ToDescriptionString() => $"# Acceptable value range: From {ConfigText.Write(MinValue)} to {ConfigText.Write(MaxValue)}";
     }
 
-    public abstract class ConfigEntryBase
+    public abstract class ConfigEntryBase(Type settingType, ConfigFile configFile, ConfigDefinition definition, ConfigDescription description, object defaultValue)
     {
-        public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
-        public Type SettingType { get; }
-        public object DefaultValue { get; }
+        public ConfigFile ConfigFile { get; } = configFile;
+        public ConfigDefinition Definition { get; } = definition;
+        public ConfigDescription Description { get; } = description ?? ConfigDescription.Empty;
+        public Type SettingType { get; } = settingType;
+        public object DefaultValue { get; } = defaultValue;
         public abstract object BoxedValue { get; set; }
-
-        protected ConfigEntryBase(Type settingType, ConfigFile configFile, ConfigDefinition definition, ConfigDescription description, object defaultValue)
-            => (SettingType, ConfigFile, Definition, Description, DefaultValue) = (settingType, configFile, definition, description ?? ConfigDescription.Empty, defaultValue);
 
         public string GetSerializedValue() => ConfigText.Write(BoxedValue);
 
@@ -223,7 +196,7 @@ namespace BepInEx.Configuration
             try { value = ConfigText.Read(text, SettingType); return true; }
             catch (Exception e) when (e is FormatException or ArgumentException or OverflowException or InvalidCastException)
             {
-                ConfigFile.Warn($"{Definition}: can't read '{text}' as {SettingType.Name}; keeping {GetSerializedValue()}");
+                new ManualLogSource("Config").LogWarning($"{Definition}: can't read '{text}' as {SettingType.Name}; keeping {GetSerializedValue()}");
                 value = null;
                 return false;
             }
@@ -249,10 +222,9 @@ namespace BepInEx.Configuration
         public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(typeof(T), configFile, definition, description, defaultValue)
-            => value = (T)ClampValue(defaultValue);
+            : base(typeof(T), configFile, definition, description, defaultValue) => value = (T)ClampValue(defaultValue);
 
-        // Setting clamps into the acceptable range; only a real change raises SettingChanged (and saves).
+        // Clamped; only a real change raises SettingChanged (and saves).
         public T Value
         {
             get => value;
@@ -268,17 +240,16 @@ namespace BepInEx.Configuration
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
-        // The file's value at bind time: taken quietly (nobody can be listening yet).
+        // The file's value at bind time, taken quietly.
         internal override void Load(string text) { if (TryParse(text, out var parsed)) value = (T)ClampValue(parsed); }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
+    public sealed class SettingChangedEventArgs(ConfigEntryBase changedSetting) : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
+        public ConfigEntryBase ChangedSetting { get; } = changedSetting;
     }
 
-    // Value <-> file text in invariant culture; strings escape backslashes and line breaks to stay on one line.
+    // Value <-> file text (invariant culture; strings escaped onto one line).
     static class ConfigText
     {
         public static string Write(object value) => value switch
@@ -292,13 +263,11 @@ namespace BepInEx.Configuration
 
         public static object Read(string text, Type type)
         {
-            if (type == typeof(string)) return Unescape(text);
+            if (type == typeof(string)) return Regex.Replace(text, @"\\(.)", m => m.Groups[1].Value switch { "n" => "\n", "r" => "\r", "t" => "\t", var c => c });
             if (type == typeof(bool)) return bool.Parse(text);
             if (type.IsEnum) return Enum.Parse(type, text, true);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
-
-        static string Unescape(string text) => Regex.Replace(text, @"\\(.)", m => m.Groups[1].Value switch { "n" => "\n", "r" => "\r", "t" => "\t", var c => c });
     }
 }
 
@@ -307,13 +276,12 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
 
-    public class ManualLogSource
+    public class ManualLogSource(string sourceName)
     {
-        // stand-in: every line logged by any source (level, source name, text), so tests can read the log.
+        // stand-in: every line logged (level, source, text).
         public static event Action<string, string, string> Logged;
 
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        public string SourceName { get; } = sourceName;
 
         public void Log(LogLevel level, object data)
         {

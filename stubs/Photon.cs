@@ -21,24 +21,17 @@ namespace ExitGames.Client.Photon
 
 namespace Photon.Realtime
 {
-    public class Player
+    public class Player(int actorNumber, bool isLocal)
     {
-        public int ActorNumber { get; internal set; }
-        public readonly bool IsLocal;
-        public string NickName { get; set; }
+        public int ActorNumber { get; internal set; } = actorNumber;
+        public readonly bool IsLocal = isLocal;
+        public string NickName { get; set; } = $"Scout {actorNumber}";
         public bool IsMasterClient => PhotonNetwork.MasterClient == this;
-
-        internal Player(int actorNumber, bool isLocal) { ActorNumber = actorNumber; IsLocal = isLocal; NickName = $"Scout {actorNumber}"; }
-
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 
     public class Room
     {
-        public string Name { get; }
         public Hashtable CustomProperties { get; } = new();
-
-        internal Room(string name) => Name = name;
 
         // Merged and readable at once; a null value removes the key.
         public bool SetCustomProperties(Hashtable propertiesToSet)
@@ -70,15 +63,13 @@ namespace Photon.Pun
         int viewId;
         Player owner;
 
-        public object[] InstantiationData { get; set; }
-
         public int ViewID
         {
             get => viewId;
             set { Unregister(); viewId = value; lastId = Math.Max(lastId, value); if (value != 0) views[value] = this; }
         }
 
-        // No owner set means the local player. stand-in: settable (the real one changes through ownership transfer).
+        // No owner set means the local player. stand-in: settable.
         public Player Owner { get => owner ?? PhotonNetwork.LocalPlayer; set => owner = value; }
         public int OwnerActorNr { get => Owner.ActorNumber; set => owner = PhotonNetwork.FindPlayer(value); } // stand-in: settable
         public bool IsMine => Owner.IsLocal;
@@ -97,12 +88,12 @@ namespace Photon.Pun
         public static PhotonView Find(int viewID) => views.TryGetValue(viewID, out var v) && v != null ? v : null;
         public static PhotonView Get(Component component) => component == null ? null : component.GetComponentInParent<PhotonView>(true);
 
-        // There is only this client: All runs here at once, Others reaches nobody, MasterClient runs here only when we are master.
+        // Only this client exists: Others reach nobody; MasterClient only when we are master.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             if (target is RpcTarget.Others or RpcTarget.OthersBuffered) return;
             if (target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient) return;
-            // Runs the [PunRPC] method of that name taking these arguments on every component of this GameObject.
+            // Each component's [PunRPC] method of that name taking these arguments runs.
             var args = parameters ?? Array.Empty<object>();
             var found = false;
             foreach (var component in GetComponents<MonoBehaviour>())
@@ -110,9 +101,10 @@ namespace Photon.Pun
                 if (component == null) continue;
                 foreach (var method in RpcMethods(component.GetType()))
                 {
-                    if (method.Name != methodName) continue;
-                    var call = Arguments(method.GetParameters(), args);
-                    if (call == null) continue;
+                    var ps = method.GetParameters();
+                    var call = new object[args.Length];
+                    if (method.Name != methodName || ps.Length != args.Length) continue;
+                    if (Enumerable.Range(0, ps.Length).Any(i => !TryConvert(args[i], ps[i].ParameterType, out call[i]))) continue;
                     found = true;
                     try { method.Invoke(component, call); }
                     catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
@@ -122,28 +114,11 @@ namespace Photon.Pun
             if (!found) Console.Error.WriteLine($"PhotonView {viewId} ({name}): no [PunRPC] {methodName} taking {args.Length} argument(s)");
         }
 
-        // Instance methods with [PunRPC], public or not, declared on the type or any base type.
-        static MethodInfo[] RpcMethods(Type type)
-        {
-            if (rpcMethods.TryGetValue(type, out var cached)) return cached;
-            var list = new List<MethodInfo>();
-            for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                list.AddRange(t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(m => m.IsDefined(typeof(PunRPC), true)));
-            return rpcMethods[type] = list.ToArray();
-        }
+        // [PunRPC] methods of the type and its bases.
+        static MethodInfo[] RpcMethods(Type type) =>
+            rpcMethods.TryGetValue(type, out var cached) ? cached : rpcMethods[type] = Engine.Methods(type).Where(m => m.IsDefined(typeof(PunRPC), true)).ToArray();
 
-        // Matches by count and converts each value; null when they don't fit.
-        static object[] Arguments(ParameterInfo[] ps, object[] args)
-        {
-            if (ps.Length != args.Length) return null;
-            var call = new object[ps.Length];
-            for (var i = 0; i < args.Length; i++)
-                if (!TryConvert(args[i], ps[i].ParameterType, out call[i])) return null;
-            return call;
-        }
-
-        // Same type (arrays too) as is; numbers convert to the parameter's numeric or enum type (e.g. int -> byte).
+        // Numbers convert to numeric or enum parameters (e.g. int -> byte).
         static bool TryConvert(object value, Type type, out object result)
         {
             result = value;
@@ -176,7 +151,7 @@ namespace Photon.Pun
         public static Player MasterClient => master ?? local;
         public static bool IsMasterClient => MasterClient == local;
 
-        // stand-in: a room we create (we are master, actor 1). Each room starts with no other players.
+        // stand-in: a room we create (we are master, actor 1).
         public static bool CreateRoom(string roomName) => Enter(roomName, false);
 
         // stand-in: a room someone else made: actor 1 is master, we are actor 2.
@@ -195,11 +170,11 @@ namespace Photon.Pun
             LeaveRoom();
             local.ActorNumber = joined ? 2 : 1;
             master = joined ? Remote(1) : null;
-            CurrentRoom = new Room(roomName);
+            CurrentRoom = new Room();
             return true;
         }
 
-        // stand-in: another client's player (owner of another scout's views); never local, never master.
+        // stand-in: another client's player.
         public static Player AddRemotePlayer() => Remote(remotes.Select(p => p.ActorNumber).Append(local.ActorNumber).Max() + 1);
 
         internal static Player FindPlayer(int actorNumber)
@@ -212,31 +187,24 @@ namespace Photon.Pun
             return player;
         }
 
-        // stand-in: makes a prefab spawnable by name (the game's prefab pool).
+        // stand-in: makes a prefab spawnable by name.
         public static void RegisterPrefab(string name, GameObject prefab) => prefabs[name] = prefab;
 
-        // Clones the registered prefab; its views get new ids and us as owner, then it is activated.
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
             if (!prefabs.TryGetValue(prefabName, out var prefab) || prefab == null)
                 throw new ArgumentException($"PhotonNetwork.Instantiate: no prefab registered as '{prefabName}'");
-            // Copied inactive so the ids and owner are set before the clone's Awake.
+            // Copied inactive so its views get new ids and us as owner before Awake.
             var wasActive = prefab.activeSelf;
             if (wasActive) prefab.SetActive(false);
             var go = Object.Instantiate(prefab, position, rotation);
             if (wasActive) prefab.SetActive(true);
-            foreach (var view in go.GetComponentsInChildren<PhotonView>(true))
-            {
-                view.ViewID = PhotonView.AllocateViewID();
-                view.Owner = local;
-                view.InstantiationData = data;
-            }
+            foreach (var view in go.GetComponentsInChildren<PhotonView>(true)) (view.ViewID, view.Owner) = (PhotonView.AllocateViewID(), local);
             go.SetActive(true);
             return go;
         }
 
         public static void Destroy(GameObject targetGo) => Object.Destroy(targetGo);
-        public static void Destroy(PhotonView targetView) => Object.Destroy(targetView.gameObject);
         public static PhotonView GetPhotonView(int viewID) => PhotonView.Find(viewID);
     }
 }

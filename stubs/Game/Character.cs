@@ -88,14 +88,15 @@ public class Character : MonoBehaviour
         if (ReferenceEquals(localCharacter, this)) localCharacter = null;
     }
 
+    // The look (stand-in input) is turned into directions first, so this frame's input sees it.
     private void Update()
     {
+        RecalculateLookDirections();
         if (IsLocal && !isBot)
         {
             var blocked = GUIManager.instance != null && GUIManager.instance.windowBlockingInput;
             input.Sample(!blocked && data.fullyConscious && !data.dead);
         }
-        RecalculateLookDirections();
         var dt = Time.deltaTime;
         data.sinceGrabFriend += dt;
         data.overrideIKForSeconds = Mathf.Max(0f, data.overrideIKForSeconds - dt);

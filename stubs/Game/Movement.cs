@@ -146,8 +146,9 @@ public class CharacterMovement : MonoBehaviour
         if (speed > 10f) character.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, (speed - 10f) * 0.04f);
     }
 
+    // Crouching is a ground stance: in the air the scout stands.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetMovementState() => SetCrouch(character.input.crouchIsPressed || crouchToggleEnabled);
+    public void SetMovementState() => SetCrouch(character.data.isGrounded && (character.input.crouchIsPressed || crouchToggleEnabled));
 
     public void SetCrouch(bool crouch) => character.data.isCrouching = crouch;
 }
@@ -207,7 +208,7 @@ public class CharacterAnimations : MonoBehaviour
 
     public bool ReachIK() => reaching;
 
-    // Rest pose blended toward the IK target: the hand goes there, the elbow bends between.
+    // Rest pose blended toward the IK target, as far as the arm reaches: the hand goes there, the elbow bends between.
     private void PoseArm(BodypartType shoulderType, BodypartType elbowType, BodypartType handType, Transform target, float weight)
     {
         var hip = character.refs.hip;
@@ -217,6 +218,7 @@ public class CharacterAnimations : MonoBehaviour
         var rest = CharacterRagdoll.RestPose;
         weight *= character.refs.ikRig.weight;
         var goal = hip.transform.InverseTransformPoint(target.position);
+        goal = rest[shoulderType] + Vector3.ClampMagnitude(goal - rest[shoulderType], 0.6f); // an arm reaches 0.6 m
         var handLocal = Vector3.Lerp(rest[handType], goal, weight);
         var bent = Vector3.Lerp(rest[shoulderType], handLocal, 0.5f) + Vector3.down * 0.1f;
         hand.transform.localPosition = handLocal;

@@ -21,12 +21,11 @@ public class Object
     string objName = "";
 
     public virtual string name { get => objName; set => objName = value ?? ""; }
-    public int GetInstanceID() => id;
     public override string ToString() => IsNull(this) ? "null" : $"{name} ({GetType().FullName})";
     public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
     public override int GetHashCode() => id;
 
-    // Destroyed objects act as null, like Unity's native-side check.
+    // Destroyed objects act as null.
     static bool IsNull(Object o) => o is null || o.destroyed;
     public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (IsNull(a) && IsNull(b));
     public static bool operator !=(Object a, Object b) => !(a == b);
@@ -38,7 +37,6 @@ public class Object
     public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Clone(original, parent, position, rotation);
 
     public static void Destroy(Object obj) { if (!IsNull(obj)) Engine.pendingDestroy.Add(obj); }
     public static void DestroyImmediate(Object obj) => Engine.DestroyNow(obj);
@@ -49,11 +47,11 @@ public class Object
     }
 
     public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive = FindObjectsInactive.Exclude) where T : Object =>
-        Engine.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>().FirstOrDefault();
+        FindObjectsByType<T>(findObjectsInactive, default).FirstOrDefault();
     public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
         Engine.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>().ToArray();
 
-    // stand-in: marks a GameObject as an asset (prefab template): Find skips it and scene loads keep it.
+    // stand-in: marks a prefab template: Find skips it and scene loads keep it.
     public static void MarkAsPrefab(GameObject go) { if (go != null) go.isAsset = true; }
 }
 
@@ -79,10 +77,8 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => tr;
-    public GameObject gameObject => this;
     public bool activeSelf => selfActive;
     public bool activeInHierarchy => !destroyed && selfActive && (tr.parentT == null || tr.parentT.go.activeInHierarchy);
-    public bool CompareTag(string t) => tag == t;
 
     public void SetActive(bool value)
     {
@@ -124,13 +120,11 @@ public sealed class GameObject : Object
 public class Component : Object
 {
     internal GameObject go;
-    // The owner is known while the constructor runs, so constructors may use gameObject/transform.
+    // The owner is set while the constructor runs.
     protected Component() { go = Engine.constructing; }
     public GameObject gameObject => go;
     public Transform transform => go?.tr;
     public override string name { get => go?.name; set { if (go != null) go.name = value; } }
-    public string tag { get => go.tag; set => go.tag = value; }
-    public bool CompareTag(string t) => go.tag == t;
     public T GetComponent<T>() => go.GetComponent<T>();
     public Component GetComponent(Type type) => go.GetComponent(type);
     public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
@@ -166,7 +160,7 @@ public static class Time
 {
     internal static float timeV, frameDt, fixedTimeV;
     internal static bool inFixed;
-    // Inside FixedUpdate, time and deltaTime report the fixed step, as in Unity.
+    // Inside FixedUpdate, time and deltaTime report the fixed step.
     public static float time => inFixed ? fixedTimeV : timeV;
     public static float deltaTime => inFixed ? fixedDeltaTime : frameDt;
     public static float fixedTime => fixedTimeV;
@@ -178,14 +172,11 @@ public static class Time
 
 public static class Screen
 {
-    public static int width { get; set; } = 1920;
-    public static int height { get; set; } = 1080;
+    public static int width = 1920, height = 1080;
 }
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
-    public static void LogWarning(object message) => Console.Error.WriteLine($"Warning: {message}");
     public static void LogError(object message) => Console.Error.WriteLine($"Error: {message}");
     public static void LogException(Exception exception) => Console.Error.WriteLine($"Exception: {exception}");
 }

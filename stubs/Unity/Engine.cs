@@ -9,26 +9,24 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine;
 
-// stand-in: the host's frame loop; tests and the example drive the game through it.
+// stand-in: the host's frame loop.
 public static class Engine
 {
     internal static readonly List<GameObject> objects = new();
-    internal static readonly List<MonoBehaviour> behaviours = new();
-    internal static readonly List<MonoBehaviour> pendingStart = new();
+    internal static readonly List<MonoBehaviour> behaviours = new(), pendingStart = new();
     internal static readonly List<Object> pendingDestroy = new();
     [ThreadStatic] internal static GameObject constructing;
     static bool sortDirty;
     static float accumulator;
 
-    // stand-in: when true, exceptions thrown by messages propagate instead of being logged (Unity logs them).
+    // stand-in: when true, exceptions thrown by messages propagate instead of being logged.
     public static bool rethrowExceptions;
 
     const int Awake = 0, OnEnable = 1, Start = 2, FixedUpdate = 3, Update = 4, LateUpdate = 5, OnDisable = 6, OnDestroy = 7;
     static readonly string[] messageNames = { "Awake", "OnEnable", "Start", "FixedUpdate", "Update", "LateUpdate", "OnDisable", "OnDestroy" };
     static readonly Dictionary<Type, MethodInfo[]> messageCache = new();
 
-    // stand-in: one frame: Start calls, fixed steps (FixedUpdate + physics), Update, LateUpdate,
-    // Canvas.willRenderCanvases, RenderPipelineManager.endContextRendering, end-of-frame destroys.
+    // stand-in: runs one frame.
     public static void Frame(float dt = 1f / 60f)
     {
         Time.frameCount++;
@@ -62,7 +60,7 @@ public static class Engine
         for (var i = Math.Max(1, (int)MathF.Round(seconds * 60f)); i > 0; i--) Frame();
     }
 
-    // stand-in: destroys every object and resets time and input, for a clean test.
+    // stand-in: destroys every object and resets time and input.
     public static void Reset()
     {
         foreach (var g in objects.ToList()) if (g.tr.parentT == null) DestroyNow(g);
@@ -91,7 +89,7 @@ public static class Engine
         sortDirty = true;
     }
 
-    // Replaces a plain Transform with a RectTransform (Canvas and UI graphics need one).
+    // Replaces a plain Transform with a RectTransform.
     internal static void MakeRect(GameObject go)
     {
         var old = go.tr;
@@ -107,22 +105,18 @@ public static class Engine
         old.destroyed = true;
     }
 
-    // The most derived parameterless instance method of that name, private or public.
-    static MethodInfo FindMethod(Type type, string name)
+    // Instance methods, public or not, of a behaviour type and its bases, most derived first.
+    internal static IEnumerable<MethodInfo> Methods(Type type)
     {
         for (var t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-        {
-            var m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            if (m != null) return m;
-        }
-        return null;
+            foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) yield return m;
     }
 
     static void Call(MonoBehaviour mb, int message)
     {
         var type = mb.GetType();
         if (!messageCache.TryGetValue(type, out var ms))
-            messageCache[type] = ms = messageNames.Select(n => FindMethod(type, n)).ToArray();
+            messageCache[type] = ms = messageNames.Select(n => Methods(type).FirstOrDefault(m => m.Name == n && m.GetParameters().Length == 0)).ToArray();
         if (ms[message] == null) return;
         try { ms[message].Invoke(mb, null); }
         catch (TargetInvocationException e)
@@ -234,7 +228,7 @@ public static class Engine
         sortDirty = true;
     }
 
-    // Pre-order walk of a hierarchy; without includeInactive, inactive branches are skipped.
+    // Pre-order walk; without includeInactive, inactive branches are skipped.
     internal static List<GameObject> Subtree(GameObject root, bool includeInactive)
     {
         var list = new List<GameObject>();
@@ -267,7 +261,7 @@ public static class Engine
         }
     }
 
-    // Deep copy of a hierarchy: references into it are pointed at the copies; Awake runs before returning.
+    // Deep copy of a hierarchy: references into it point at the copies; Awake runs before returning.
     internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
     {
         if (original is null || original.destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -315,11 +309,11 @@ public static class Engine
     {
         for (var t = from.GetType(); t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
             foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                // Delegates are not serialised by Unity; the copy keeps what its constructor made.
+                // Delegates are not serialised; the copy keeps its own.
                 if (!typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(to, Remap(f.GetValue(from), map));
     }
 
-    // Arrays, List<T> and Dictionary<K,V> become new copies with remapped elements; other references are shared.
+    // Arrays, lists and dictionaries become remapped copies; other references are shared.
     static object Remap(object v, Dictionary<object, object> map)
     {
         var type = v?.GetType();

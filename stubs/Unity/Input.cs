@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem.Controls
         public string name { get; internal set; }
         public InputDevice device { get; internal set; }
         public InputControl parent { get; internal set; }
-        public string path => parent != null ? $"{parent.path}/{name}" : $"/{device.name}/{name}";
         internal abstract void Reset();
     }
 
@@ -24,8 +23,7 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => value >= 0.5f;
         public bool wasPressedThisFrame => pressFrame == Time.frameCount;
         public bool wasReleasedThisFrame => releaseFrame == Time.frameCount;
-        public float ReadValue() => value;
-        // A change between frames counts in the next frame (Engine.Frame advances frameCount first).
+        // A change between frames counts in the next frame.
         internal void Set(float v)
         {
             var was = isPressed;
@@ -35,13 +33,12 @@ namespace UnityEngine.InputSystem.Controls
         internal override void Reset() => (value, pressFrame, releaseFrame) = (0f, -1, -1);
     }
 
-    // A 2D control with x/y axes and up/down/left/right directions; on a d-pad the direction buttons drive it.
+    // x/y axes and up/down/left/right directions; on a d-pad the direction buttons drive it.
     public class Vector2Control : InputControl
     {
         internal Vector2 value;
-        internal bool isDelta, isDpad; // mouse delta and scroll last one frame, like the Input System's deltas
+        internal bool isDelta, isDpad; // mouse delta and scroll last one frame
         internal int setFrame;
-        public Vector2 ReadValue() => value;
         internal ButtonControl K(string n) => (ButtonControl)kids[n];
         internal void Set(Vector2 v)
         {
@@ -62,7 +59,6 @@ namespace UnityEngine.InputSystem
     {
         internal readonly Dictionary<string, InputControl> controls = new(StringComparer.OrdinalIgnoreCase);
         public string name { get; }
-        public override string ToString() => name;
         protected InputDevice(string name, IEnumerable<string> buttons, params string[] vectors)
         {
             this.name = name;
@@ -70,11 +66,11 @@ namespace UnityEngine.InputSystem
             foreach (var v in vectors)
             {
                 var c = new Vector2Control { name = v, device = this, isDelta = v is "delta" or "scroll", isDpad = v == "dpad" };
-                foreach (var k in new[] { "x", "y", "up", "down", "left", "right" }) c.kids[k] = new ButtonControl { name = k, device = this, parent = c };
+                foreach (var k in "x y up down left right".Split(' ')) c.kids[k] = new ButtonControl { name = k, device = this, parent = c };
                 controls[v] = c;
             }
         }
-        // "control" or "control/child", case-insensitive like Input System paths.
+        // "control" or "control/child", case-insensitive.
         internal InputControl Control(string path)
         {
             var parts = path.Split('/');
@@ -88,56 +84,49 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current { get; } = new();
         Keyboard() : base("Keyboard", Enumerable.Range('a', 26).Select(c => ((char)c).ToString()).Concat(Enumerable.Range(0, 10).Select(i => i.ToString()))
-            .Concat(new[] { "space", "tab", "enter", "escape", "backspace", "leftShift", "rightShift", "leftCtrl", "rightCtrl", "leftAlt", "rightAlt",
-                "upArrow", "downArrow", "leftArrow", "rightArrow", "backquote", "minus", "equals", "comma", "period", "slash" })) { }
+            .Concat("space tab enter escape backspace leftShift rightShift leftCtrl rightCtrl leftAlt rightAlt upArrow downArrow leftArrow rightArrow backquote minus equals comma period slash".Split(' '))) { }
     }
 
     public sealed class Mouse : InputDevice
     {
         public static Mouse current { get; } = new();
-        Mouse() : base("Mouse", new[] { "leftButton", "rightButton", "middleButton", "forwardButton", "backButton" }, "delta", "scroll", "position") { }
+        Mouse() : base("Mouse", "leftButton rightButton middleButton forwardButton backButton".Split(' '), "delta", "scroll", "position") { }
     }
 
     public sealed class Gamepad : InputDevice
     {
         public static Gamepad current { get; } = new();
-        Gamepad() : base("Gamepad", new[] { "buttonSouth", "buttonEast", "buttonWest", "buttonNorth", "leftShoulder", "rightShoulder",
-            "leftTrigger", "rightTrigger", "start", "select", "leftStickPress", "rightStickPress" }, "dpad", "leftStick", "rightStick") { }
+        Gamepad() : base("Gamepad", "buttonSouth buttonEast buttonWest buttonNorth leftShoulder rightShoulder leftTrigger rightTrigger start select leftStickPress rightStickPress".Split(' '),
+            "dpad", "leftStick", "rightStick") { }
     }
 
     public struct InputBinding
     {
         public string path { get; set; }
-        public string action { get; set; }
     }
 
     public struct BindingSyntax { }
 
+    // Enabling or disabling an action does so to its whole map.
     public class InputAction : IDisposable
     {
         internal readonly List<InputBinding> list = new();
         internal readonly List<InputControl> bound = new();
-        bool selfEnabled;
+        internal InputActionMap map;
         public string name { get; }
-        public InputActionType type { get; }
-        public InputActionMap actionMap { get; internal set; }
         public IReadOnlyList<InputBinding> bindings => list;
-        public bool enabled => actionMap?.enabled ?? selfEnabled;
-        public InputAction(string name = null, InputActionType type = default, string binding = null)
-        {
-            (this.name, this.type) = (name ?? "", type);
-            if (!string.IsNullOrEmpty(binding)) this.AddBinding(binding);
-        }
-        public void Enable() { if (actionMap != null) actionMap.Enable(); else selfEnabled = true; }
-        public void Disable() { if (actionMap != null) actionMap.Disable(); else selfEnabled = false; }
+        public bool enabled => map.enabled;
+        internal InputAction(string name, InputActionMap map) => (this.name, this.map) = (name, map);
+        public void Enable() => map.Enable();
+        public void Disable() => map.Disable();
         public void Dispose() => Disable();
 
-        // Button questions look at bound buttons (a bound stick counts as pressed past half way).
+        // A bound stick counts as pressed past half way.
         IEnumerable<ButtonControl> Buttons => enabled ? bound.OfType<ButtonControl>() : Enumerable.Empty<ButtonControl>();
         public bool IsPressed() => Buttons.Any(b => b.isPressed) || (enabled && bound.OfType<Vector2Control>().Any(v => v.value.magnitude >= 0.5f));
         public bool WasPressedThisFrame() => Buttons.Any(b => b.wasPressedThisFrame);
         public bool WasReleasedThisFrame() => Buttons.Any(b => b.wasReleasedThisFrame) && !IsPressed();
-        // The bound control with the largest actuation wins, like the Input System's conflict resolution.
+        // The bound control with the largest actuation wins.
         public TValue ReadValue<TValue>() where TValue : struct
         {
             var values = enabled ? bound.Select(c => c is Vector2Control v ? v.value : new Vector2(((ButtonControl)c).value, 0f)) : Enumerable.Empty<Vector2>();
@@ -153,8 +142,6 @@ namespace UnityEngine.InputSystem
         internal readonly List<InputAction> list = new();
         public string name { get; } = name ?? "";
         public bool enabled { get; private set; }
-        public IReadOnlyList<InputAction> actions => list;
-        public InputAction FindAction(string actionNameOrId) => list.Find(a => string.Equals(a.name, actionNameOrId, StringComparison.OrdinalIgnoreCase));
         public void Enable() => enabled = true;
         public void Disable() => enabled = false;
         public void Dispose() => Disable();
@@ -162,21 +149,21 @@ namespace UnityEngine.InputSystem
 
     public static class InputActionSetupExtensions
     {
-        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default, string binding = null)
+        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = default)
         {
             if (map.enabled) throw new InvalidOperationException($"Cannot add action '{name}' to map '{map.name}' while it is enabled");
-            if (string.IsNullOrEmpty(name) || map.FindAction(name) != null) throw new ArgumentException($"Invalid or duplicate action name '{name}' in map '{map.name}'");
-            var a = new InputAction(name, type) { actionMap = map };
+            if (string.IsNullOrEmpty(name) || map.list.Exists(a => string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase)))
+                throw new ArgumentException($"Invalid or duplicate action name '{name}' in map '{map.name}'");
+            var a = new InputAction(name, map);
             map.list.Add(a);
-            if (!string.IsNullOrEmpty(binding)) a.AddBinding(binding);
             return a;
         }
-        // A malformed path (not <Device>/control, unknown device or unknown control) throws.
+        // A malformed path throws.
         public static BindingSyntax AddBinding(this InputAction action, string path)
         {
             if (action.enabled) throw new InvalidOperationException($"Cannot add a binding to action '{action.name}' while it is enabled");
             action.bound.Add(InputSystem.Resolve(path));
-            action.list.Add(new InputBinding { path = path, action = action.name });
+            action.list.Add(new InputBinding { path = path });
             return default;
         }
     }
@@ -203,15 +190,15 @@ namespace UnityEngine.InputSystem
             if (v >= 0.5f) lastDevice = b.device;
             if (b.parent is Vector2Control { isDpad: true } d) d.FromButtons();
         }
-        // Press/Release take buttons, including d-pad directions; the derived parts of sticks are set through SetValue.
+        // Buttons and d-pad directions only; the derived parts of sticks are set through SetValue.
         static ButtonControl Button(string path) => Resolve(path) is ButtonControl b && (b.parent is null or Vector2Control { isDpad: true })
             ? b : throw new ArgumentException($"'{path}' is not a button; use SetValue");
 
-        // stand-in: presses a button; it counts as pressed this frame in the next frame.
+        // stand-in: presses a button.
         public static void Press(string path) => SetButton(Button(path), 1f);
         // stand-in: releases a button.
         public static void Release(string path) => SetButton(Button(path), 0f);
-        // stand-in: sets a stick, the d-pad, scroll, delta or position (or, with x, an analog button such as a trigger).
+        // stand-in: sets a 2D control (or, with x, an analog button).
         public static void SetValue(string path, Vector2 value)
         {
             switch (Resolve(path))

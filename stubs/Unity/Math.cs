@@ -36,7 +36,7 @@ public static class Mathf
     internal static string F(string format, params object[] args) => string.Format(inv, format, args);
 }
 
-public struct Vector2(float x, float y) : IEquatable<Vector2>
+public struct Vector2(float x, float y)
 {
     public float x = x, y = y;
     public static Vector2 zero => new(0, 0);
@@ -54,16 +54,14 @@ public struct Vector2(float x, float y) : IEquatable<Vector2>
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public bool Equals(Vector2 other) => x == other.x && y == other.y;
-    public override bool Equals(object other) => other is Vector2 v && Equals(v);
+    public override bool Equals(object other) => other is Vector2 v && x == v.x && y == v.y;
     public override int GetHashCode() => HashCode.Combine(x, y);
     public override string ToString() => Mathf.F("({0:F2}, {1:F2})", x, y);
 }
 
-public struct Vector3(float x, float y, float z) : IEquatable<Vector3>
+public struct Vector3(float x, float y, float z)
 {
     public float x = x, y = y, z = z;
-    public Vector3(float x, float y) : this(x, y, 0f) { }
     public static Vector3 zero => new(0, 0, 0);
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
@@ -110,8 +108,7 @@ public struct Vector3(float x, float y, float z) : IEquatable<Vector3>
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-    public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
-    public override bool Equals(object other) => other is Vector3 v && Equals(v);
+    public override bool Equals(object other) => other is Vector3 v && x == v.x && y == v.y && z == v.z;
     public override int GetHashCode() => HashCode.Combine(x, y, z);
     public override string ToString() => Mathf.F("({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
@@ -122,7 +119,7 @@ public struct Vector4(float x, float y, float z, float w)
     public override string ToString() => Mathf.F("({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
 }
 
-public struct Quaternion(float x, float y, float z, float w) : IEquatable<Quaternion>
+public struct Quaternion(float x, float y, float z, float w)
 {
     public float x = x, y = y, z = z, w = w;
     public static Quaternion identity => new(0, 0, 0, 1);
@@ -223,8 +220,7 @@ public struct Quaternion(float x, float y, float z, float w) : IEquatable<Quater
         if (Dot(a, b) < 0) b = new(-b.x, -b.y, -b.z, -b.w);
         return Normalize(new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
     }
-    public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
-    public override bool Equals(object other) => other is Quaternion q && Equals(q);
+    public override bool Equals(object other) => other is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
     public override string ToString() => Mathf.F("({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
@@ -241,7 +237,7 @@ public struct Plane(Vector3 inNormal, Vector3 inPoint)
 {
     public Vector3 normal = inNormal.normalized;
     public float distance = -Vector3.Dot(inNormal.normalized, inPoint);
-    // False when parallel (enter 0) or when the plane is behind the ray (enter negative), like Unity.
+    // False when parallel or behind the ray.
     public bool Raycast(Ray ray, out float enter)
     {
         var vd = Vector3.Dot(ray.direction, normal);
@@ -269,39 +265,19 @@ public struct Bounds(Vector3 center, Vector3 size)
         var (a, b, oa, ob) = (min, max, bounds.min, bounds.max);
         return a.x <= ob.x && b.x >= oa.x && a.y <= ob.y && b.y >= oa.y && a.z <= ob.z && b.z >= oa.z;
     }
-    // Slab test; a ray starting inside hits.
-    public bool IntersectRay(Ray ray)
-    {
-        float tmin = 0f, tmax = float.PositiveInfinity;
-        for (var i = 0; i < 3; i++)
-        {
-            var (o, d) = (ray.origin[i], ray.direction[i]);
-            if (MathF.Abs(d) < 1e-9f) { if (o < min[i] || o > max[i]) return false; continue; }
-            var (t1, t2) = ((min[i] - o) / d, (max[i] - o) / d);
-            tmin = MathF.Max(tmin, MathF.Min(t1, t2));
-            tmax = MathF.Min(tmax, MathF.Max(t1, t2));
-            if (tmin > tmax) return false;
-        }
-        return true;
-    }
+    // A ray starting inside hits.
+    public bool IntersectRay(Ray ray) => ClosestPoint(ray.origin).Equals(ray.origin) || new Shape { box = true, c = c, h = e, r = Quaternion.identity }.Ray(ray.origin, ray.direction, out _, out _);
     public override string ToString() => $"Center: {c}, Extents: {e}";
 }
 
 public struct Rect(float x, float y, float width, float height)
 {
     public float x = x, y = y, width = width, height = height;
-    public Vector2 position => new(x, y);
-    public Vector2 size => new(width, height);
-    public Vector2 center => new(x + width / 2f, y + height / 2f);
-    public float xMin => x;
-    public float yMin => y;
-    public float xMax => x + width;
-    public float yMax => y + height;
-    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+    public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
     public override string ToString() => Mathf.F("(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
-public struct Color(float r, float g, float b, float a) : IEquatable<Color>
+public struct Color(float r, float g, float b, float a)
 {
     public float r = r, g = g, b = b, a = a;
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
@@ -315,10 +291,9 @@ public struct Color(float r, float g, float b, float a) : IEquatable<Color>
         t = Mathf.Clamp01(t);
         return new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
-    public static bool operator ==(Color lhs, Color rhs) => lhs.Equals(rhs);
-    public static bool operator !=(Color lhs, Color rhs) => !lhs.Equals(rhs);
-    public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
-    public override bool Equals(object other) => other is Color c && Equals(c);
+    public static bool operator ==(Color lhs, Color rhs) => lhs.r == rhs.r && lhs.g == rhs.g && lhs.b == rhs.b && lhs.a == rhs.a;
+    public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
+    public override bool Equals(object other) => other is Color c && this == c;
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
     public override string ToString() => Mathf.F("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }

@@ -8,21 +8,14 @@ namespace UnityEngine;
 public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-[Flags]
-public enum RigidbodyConstraints
-{
-    None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32,
-    FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
-}
 
 public struct LayerMask
 {
-    // The project's layer settings (the game's layers included), as Unity keeps them in its tag manager.
+    // The project's layers, as in Unity's tag manager.
     static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "Terrain", "Map", "Character", "Item", "Rope" };
-    int mask;
-    public int value { get => mask; set => mask = value; }
-    public static implicit operator int(LayerMask mask) => mask.mask;
-    public static implicit operator LayerMask(int intVal) => new() { mask = intVal };
+    public int value;
+    public static implicit operator int(LayerMask mask) => mask.value;
+    public static implicit operator LayerMask(int intVal) => new() { value = intVal };
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
     public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
 }
@@ -30,12 +23,11 @@ public struct LayerMask
 public struct RaycastHit
 {
     internal Collider col;
-    public Vector3 point { get; set; }
-    public Vector3 normal { get; set; }
-    public float distance { get; set; }
+    public Vector3 point, normal;
+    public float distance;
     public Collider collider => col;
     public Rigidbody rigidbody => col != null ? col.attachedRigidbody : null;
-    // The body's transform when the collider has one, as in Unity.
+    // The body's transform when there is one.
     public Transform transform => rigidbody != null ? rigidbody.transform : col != null ? col.transform : null;
 }
 
@@ -67,12 +59,12 @@ internal struct Shape
         var bb = new Bounds(box ? c : a, Vector3.zero);
         if (!box) { bb.Encapsulate(b); bb.Expand(rad * 2f); return bb; }
         var e = Vector3.zero;
-        for (var i = 0; i < 3; i++) { var x = Axis(i) * h[i]; e += new Vector3(MathF.Abs(x.x), MathF.Abs(x.y), MathF.Abs(x.z)); }
+        for (var i = 0; i < 3; i++) e += Collider.Abs(Axis(i) * h[i]);
         bb.extents = e;
         return bb;
     }
 
-    // First entry of a ray (unit d) that starts outside: slab test for boxes; spheres and cylinder for capsules.
+    // First entry of a ray (unit d) that starts outside.
     public bool Ray(Vector3 o, Vector3 d, out float t, out Vector3 n)
     {
         t = 0f; n = Vector3.zero;
@@ -104,7 +96,7 @@ internal struct Shape
         return true;
     }
 
-    // Closest points between a segment p1-p2 and this shape's core (the box, or the axis segment).
+    // Closest points between segment p1-p2 and the core (box or axis segment).
     public void SegmentToCore(Vector3 p1, Vector3 p2, out Vector3 onSeg, out Vector3 onCore)
     {
         if (!box) { Geo.SegSeg(p1, p2, a, b, out onSeg, out onCore); return; }
@@ -197,7 +189,7 @@ internal static class Geo
         c1 = p1 + d1 * s; c2 = p2 + d2 * t;
     }
 
-    // Sweeps segment p1-p2 with radius R along unit d by conservative advancement until the gap closes.
+    // Sweeps segment p1-p2 with radius R along unit d by conservative advancement.
     public static bool Sweep(in Shape s, Vector3 p1, Vector3 p2, float R, Vector3 d, float max, out float t, out Vector3 point, out Vector3 normal, out bool initial)
     {
         t = 0f; point = Vector3.zero; normal = -d;
@@ -260,12 +252,10 @@ internal static class Geo
 public class Collider : Component
 {
     internal static readonly List<Collider> all = new();
-    internal bool en = true;
-    public bool isTrigger;
+    public bool enabled = true, isTrigger;
     protected Collider() { all.Add(this); }
-    public bool enabled { get => en; set => en = value; }
     public Rigidbody attachedRigidbody => Engine.Parents(go, true).Select(g => g.GetComponent<Rigidbody>()).FirstOrDefault(r => r != null);
-    internal bool Live => !destroyed && en && go != null && go.activeInHierarchy;
+    internal bool Live => !destroyed && enabled && go != null && go.activeInHierarchy;
     internal Shape Shape() => Make(transform.position, transform.rotation, transform.lossyScale);
     internal virtual Shape Make(Vector3 pos, Quaternion rot, Vector3 scale) => new() { a = pos, b = pos, c = pos, r = rot };
     internal static Vector3 Abs(Vector3 v) => new(MathF.Abs(v.x), MathF.Abs(v.y), MathF.Abs(v.z));
@@ -313,7 +303,6 @@ public class Rigidbody : Component
     public float mass = 1f;
     public bool isKinematic, useGravity = true, detectCollisions = true;
     public RigidbodyInterpolation interpolation;
-    public RigidbodyConstraints constraints;
     public Rigidbody() { all.Add(this); }
 
     public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
@@ -322,22 +311,18 @@ public class Rigidbody : Component
     public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
     public void MovePosition(Vector3 position) => transform.position = position;
     public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-    public void WakeUp() { }
 
-    // A force is applied at once as one fixed step's worth, the same as Unity's accumulated force.
-    static Vector3 Change(Vector3 f, ForceMode mode, float mass) => mode switch
-    {
-        ForceMode.Force => f / mass * Time.fixedDeltaTime,
-        ForceMode.Acceleration => f * Time.fixedDeltaTime,
-        ForceMode.Impulse => f / mass,
-        _ => f,
-    };
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) linearVelocity += Change(force, mode, mass); }
-    public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+    // A force is applied at once as one fixed step's worth.
+    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
     {
         if (isKinematic) return;
-        linearVelocity += Change(force, mode, mass);
-        angularVelocity += Change(Vector3.Cross(position - worldCenterOfMass, force), mode, mass);
+        linearVelocity += mode switch
+        {
+            ForceMode.Force => force / mass * Time.fixedDeltaTime,
+            ForceMode.Acceleration => force * Time.fixedDeltaTime,
+            ForceMode.Impulse => force / mass,
+            _ => force,
+        };
     }
 }
 
@@ -348,7 +333,7 @@ public static class Physics
     static readonly bool[,] ignoreLayers = new bool[32, 32];
     public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) => ignoreLayers[layer1, layer2] = ignoreLayers[layer2, layer1] = ignore;
 
-    // Enabled colliders on active objects in the mask; triggers only with Collide (UseGlobal = Ignore).
+    // Live colliders in the mask; triggers only with Collide.
     static List<Collider> Candidates(int mask, QueryTriggerInteraction q)
     {
         Collider.all.RemoveAll(c => c.destroyed);
@@ -365,7 +350,7 @@ public static class Physics
         return hits;
     }
 
-    // Sphere (p1 == p2) and capsule sweeps; a shape overlapping at the start gives distance 0, point zero, normal -dir.
+    // Sphere (p1 == p2) and capsule sweeps; an overlap at the start gives distance 0, point zero.
     static List<RaycastHit> SweepHits(Vector3 p1, Vector3 p2, float radius, Vector3 dir, float max, int mask, QueryTriggerInteraction q, bool keepInitial)
     {
         var d = dir.normalized;
@@ -396,32 +381,29 @@ public static class Physics
         hits.CopyTo(0, results, 0, n);
         return n;
     }
-    static QueryTriggerInteraction Q(QueryTriggerInteraction q) => q == QueryTriggerInteraction.Collide ? q : QueryTriggerInteraction.Ignore;
     const float Inf = float.PositiveInfinity;
 
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        First(RayHits(origin, direction, maxDistance, layerMask, Q(queryTriggerInteraction)), out hitInfo);
+        First(RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
         Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
     public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
         Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        RayHits(origin, direction, maxDistance, layerMask, Q(queryTriggerInteraction)).ToArray();
+        RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
     public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        Fill(RayHits(origin, direction, maxDistance, layerMask, Q(queryTriggerInteraction)), results);
+        Fill(RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
     public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        First(SweepHits(origin, origin, radius, direction, maxDistance, layerMask, Q(queryTriggerInteraction), false), out hitInfo);
+        First(SweepHits(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
     public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        Fill(SweepHits(origin, origin, radius, direction, maxDistance, layerMask, Q(queryTriggerInteraction), true), results);
+        Fill(SweepHits(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
     public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        First(SweepHits(point1, point2, radius, direction, maxDistance, layerMask, Q(queryTriggerInteraction), false), out hitInfo);
+        First(SweepHits(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
     public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        SweepHits(point1, point2, radius, direction, maxDistance, layerMask, Q(queryTriggerInteraction), true).ToArray();
-    public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        Fill(SweepHits(point1, point2, radius, direction, maxDistance, layerMask, Q(queryTriggerInteraction), true), results);
+        SweepHits(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
 
     public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        Candidates(layerMask, Q(queryTriggerInteraction)).Where(c =>
+        Candidates(layerMask, queryTriggerInteraction).Where(c =>
         {
             c.Shape().SegmentToCore(point0, point1, out var q, out var k);
             return (q - k).magnitude <= radius + c.Shape().CoreRadius;
@@ -432,7 +414,7 @@ public static class Physics
     public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance) =>
         Geo.Penetration(colliderA.Make(positionA, rotationA, colliderA.transform.lossyScale), colliderB.Make(positionB, rotationB, colliderB.transform.lossyScale), out direction, out distance);
 
-    // One fixed step: gravity, integration, then push-out from static colliders (no rigidbody, or kinematic) of other objects.
+    // One fixed step: gravity, moving, then push-out from other objects' static colliders.
     internal static void Step(float dt)
     {
         Rigidbody.all.RemoveAll(r => r.destroyed);
@@ -442,11 +424,10 @@ public static class Physics
         {
             if (rb.destroyed || rb.isKinematic || !rb.go.activeInHierarchy) continue;
             if (rb.useGravity) rb.linearVelocity += gravity * dt;
-            for (var i = 0; i < 3; i++) if (((int)rb.constraints & 2 << i) != 0) rb.linearVelocity[i] = 0f;
             var t = rb.transform;
             t.position += rb.linearVelocity * dt;
             var w = rb.angularVelocity;
-            if ((rb.constraints & RigidbodyConstraints.FreezeRotation) == 0 && w != Vector3.zero)
+            if (w != Vector3.zero)
                 t.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * t.rotation;
             if (rb.detectCollisions) PushOut(rb, statics);
         }

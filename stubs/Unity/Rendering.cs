@@ -12,25 +12,25 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         static readonly List<Camera> list = new();
-        public float fieldOfView = 70f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public float fieldOfView = 70f, nearClipPlane = 0.3f;
         public Camera() { list.Add(this); }
         public float aspect => (float)Screen.width / Screen.height;
+        float HalfHeight => MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad); // at distance 1
         static IEnumerable<Camera> Live() { list.RemoveAll(c => c.destroyed); return list.Where(c => c.isActiveAndEnabled); }
-        public static Camera main => Live().FirstOrDefault(c => c.CompareTag("MainCamera")) ?? Live().FirstOrDefault();
+        public static Camera main => Live().FirstOrDefault(c => c.gameObject.tag == "MainCamera") ?? Live().FirstOrDefault();
         public static Camera[] allCameras => Live().ToArray();
 
-        // Perspective projection; z is the distance along the camera's forward.
+        // z is the distance along the camera's forward.
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
-            var l = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            var hy = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var (l, hy) = (Quaternion.Inverse(transform.rotation) * (position - transform.position), HalfHeight);
             var z = MathF.Abs(l.z) < 1e-6f ? 1e-6f : l.z;
             return new((l.x / (z * hy * aspect) + 1f) * 0.5f * Screen.width, (l.y / (z * hy) + 1f) * 0.5f * Screen.height, l.z);
         }
         // The ray starts on the near plane, like Unity's.
         public Ray ScreenPointToRay(Vector3 pos)
         {
-            var hy = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            var hy = HalfHeight;
             var local = new Vector3((pos.x / Screen.width * 2f - 1f) * hy * aspect, (pos.y / Screen.height * 2f - 1f) * hy, 1f);
             var dir = transform.rotation * local;
             return new Ray(transform.position + dir * nearClipPlane, dir);
@@ -89,7 +89,7 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        // Reads width and height from a PNG's IHDR chunk; anything else is rejected.
+        // Reads the size from a PNG's IHDR chunk.
         public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             byte[] signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
@@ -104,10 +104,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        // pivot is given normalised and kept in pixels, as in Unity.
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
-            new() { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height) };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
     }
 }
 
@@ -144,10 +141,10 @@ namespace UnityEngine.SceneManagement
         static readonly Dictionary<string, Action> builders = new();
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
-        // stand-in: the builder that creates a scene's objects when it is loaded.
+        // stand-in: the builder of a scene's objects.
         public static void Register(string name, Action build) => builders[name] = build;
         public static Scene GetActiveScene() => new() { sceneName = active };
-        // Destroys the root objects not kept by DontDestroyOnLoad, builds the scene, raises sceneLoaded.
+        // Destroys the root objects not kept, then builds the scene.
         public static void LoadScene(string sceneName)
         {
             if (!builders.TryGetValue(sceneName, out var build))

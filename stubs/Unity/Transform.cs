@@ -30,11 +30,11 @@ public class Transform : Component
         set => lr = Quaternion.Normalize(parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value);
     }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    // Rotation between levels is ignored, as in Unity's lossyScale approximation.
+    // Rotation between levels is ignored, as in Unity.
     public Vector3 lossyScale => parentT == null ? ls : Vector3.Scale(parentT.lossyScale, ls);
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+    public Vector3 forward => rotation * Vector3.forward;
+    public Vector3 right => rotation * Vector3.right;
+    public Vector3 up => rotation * Vector3.up;
 
     static Vector3 Div(Vector3 a, Vector3 s) => new(s.x == 0 ? 0 : a.x / s.x, s.y == 0 ? 0 : a.y / s.y, s.z == 0 ? 0 : a.z / s.z);
     public Vector3 TransformPoint(Vector3 position)
@@ -122,7 +122,7 @@ public sealed class RectTransform : Transform
         }
     }
 
-    // anchoredPosition is measured from the point in the parent rect at the pivot's place within the anchors.
+    // anchoredPosition is measured from the pivot's place within the anchors.
     Vector2 AnchorReference()
     {
         var pr = ParentRect;

@@ -13,7 +13,7 @@ namespace UnityEngine
         float scale = 1f;
         public RenderMode renderMode;
         public Camera worldCamera;
-        // A root screen-space canvas is scaled by it, its size being the screen divided by it.
+        // Scales a root screen-space canvas.
         public float scaleFactor
         {
             get => scale;
@@ -25,7 +25,7 @@ namespace UnityEngine
 
     public static class RectTransformUtility
     {
-        // Overlay (cam null): the screen point seen straight on; otherwise the camera's ray through it, onto the rect's plane.
+        // Overlay (cam null): seen straight on; else the camera's ray onto the rect's plane.
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
             localPoint = Vector2.zero;
@@ -73,7 +73,7 @@ namespace TMPro
     using UnityEngine;
 
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum TextWrappingModes { NoWrap, Normal }
 
     public class TMP_FontAsset : ScriptableObject { }
     public class TMP_SpriteAsset : ScriptableObject { }
