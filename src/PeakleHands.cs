@@ -515,11 +515,8 @@ public class PeakleHands : MonoBehaviour
             case PanelKind.ItemSlots:
                 panel.Show(center, facing, PanelData(), panelItem.slotCount, FuelCell(), hoveredSlot, 1.3f);
                 return;
-            case PanelKind.OwnSlots:
-                panel.Hide();
-                return;
 
-            default:
+            default: // your own slots around the floating pack, and another scout's worn one
                 panel.Show(center, facing, PanelData(), panelWorn.slotCount, FuelCell(), hoveredSlot, 1.3f);
                 return;
         }
@@ -1919,7 +1916,7 @@ public class PeakleHands : MonoBehaviour
                 continue;
             }
 
-            if (!filled && hand.item != null) DespawnHandItem(hand);
+            if (!filled && hand.item is not null) DespawnHandItem(hand); // a destroyed one too (dropped, eaten)
         }
 
         if (ActiveHand == null && character.data.currentItem == null)

@@ -193,6 +193,14 @@ public class Character : MonoBehaviour
     }
 
     // stand-in: knocks the scout out (the game does it from its status bars).
+    // stand-in: the scout dies and drops everything it carries.
+    public void Die()
+    {
+        PassOut();
+        data.dead = true;
+        refs.items.DropAllItems();
+    }
+
     public void PassOut()
     {
         data.passedOut = data.fullyPassedOut = true;

@@ -232,12 +232,6 @@ public class InputIcon : MonoBehaviour
 
     protected void OnEnable() => Refresh();
 
-    public void SetAction(InputSpriteData.InputAction newAction)
-    {
-        action = newAction;
-        Refresh();
-    }
-
     public void Refresh()
     {
         if (text == null) return;

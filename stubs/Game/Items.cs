@@ -13,7 +13,7 @@ public enum ItemState { Ground, Held, InBackpack }
 [Serializable]
 public class ItemUIData { public string itemName; public bool canDrop = true, canPocket = true, canBackpack = true; public Texture2D icon; public Texture2D GetIcon() => icon; }
 
-public enum DataEntryKey : byte { ItemSlots, CurrentCharge, JetpackFuel, Cooking, Fuel, FlareActive, BackpackData }
+public enum DataEntryKey : byte { ItemSlots, CurrentCharge, JetpackFuel, Cooking, Fuel, FlareActive }
 
 // One piece of per-item data; it writes itself so the inventory sync can carry it.
 public abstract class DataEntryValue
