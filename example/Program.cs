@@ -170,6 +170,11 @@ static class Program
         Console.WriteLine("statuses: " + string.Join(", ", Enum.GetValues<CharacterAfflictions.STATUSTYPE>()
             .Where(t => afflictions.GetCurrentStatus(t) > 0f).Select(t => $"{t} {afflictions.GetCurrentStatus(t):0.000}")));
         Console.WriteLine($"carrying {(data.carriedPlayer != null ? data.carriedPlayer.name : "nobody")}, carried by {(data.carrier != null ? data.carrier.name : "nobody")}");
+        foreach (var other in Character.AllCharacters.Where(c => c != scout))
+            Console.WriteLine($"other scout: at {other.GetBodypart(BodypartType.Hip).transform.position - start} passed out {other.data.fullyPassedOut}"
+                + $" carried by {(other.data.carrier != null ? other.data.carrier.name : "nobody")}");
+        foreach (var item in Object.FindObjectsByType<Item>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
+            if (item.itemState == ItemState.Ground) Console.WriteLine($"on the ground: {item.name} at {item.transform.position - start}");
         if (PhotonNetwork.InRoom)
             Console.WriteLine($"room: {(PhotonNetwork.IsMasterClient ? "host" : "client")}, settings {string.Join(' ', PhotonNetwork.CurrentRoom.CustomProperties.Values.OfType<float[]>().SelectMany(v => v))}");
 
