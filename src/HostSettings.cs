@@ -37,11 +37,10 @@ internal static class HostSettings
         if (PhotonNetwork.IsMasterClient)
         {
             hostValues = null;
-            var values = settings.Select(s => s.Entry.Value).ToArray();
             // Published again only when a value changed.
-            if (published != null && published.SequenceEqual(values)) return;
-            published = values;
-            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [RoomKey] = values });
+            if (published != null && settings.TrueForAll(s => published[s.Index] == s.Entry.Value)) return;
+            published = settings.Select(s => s.Entry.Value).ToArray();
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [RoomKey] = published });
             return;
         }
 

@@ -10,16 +10,14 @@ internal static class PromptRefresher
 {
     public static void Init() => PeakleHands.LocalActiveHandChanged += RefreshAll;
 
-    public static void RefreshAll()
-    {
-        foreach (var icon in Object.FindObjectsByType<InputIcon>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-            icon.Refresh();
-    }
+    public static void RefreshAll() => Refresh(_ => true);
 
     public static void RefreshInteract()
+        => Refresh(icon => icon.action is InputSpriteData.InputAction.Interact or InputSpriteData.InputAction.Interact_OLD);
+
+    private static void Refresh(System.Func<InputIcon, bool> which)
     {
         foreach (var icon in Object.FindObjectsByType<InputIcon>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-            if (icon.action is InputSpriteData.InputAction.Interact or InputSpriteData.InputAction.Interact_OLD)
-                icon.Refresh();
+            if (which(icon)) icon.Refresh();
     }
 }

@@ -120,16 +120,25 @@ namespace Peak.Afflictions
     }
 
     // Faster climbing while it lasts.
-    public class Affliction_FasterBoi : Affliction
+    // The climb delay and bonus time that the speed and stamina afflictions keep while they last.
+    public abstract class ClimbAffliction : Affliction
     {
         public float climbDelay;
         public float bonusTime;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void UpdateEffect()
+        protected void DelayClimbing()
         {
             climbDelay = 1f;
             bonusTime = Mathf.Max(totalTime - timeElapsed, 0f);
+        }
+    }
+
+    public class Affliction_FasterBoi : ClimbAffliction
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void UpdateEffect()
+        {
+            DelayClimbing();
             if (character != null) character.refs.climbing.climbSpeedMod = 2f;
         }
 
@@ -140,16 +149,12 @@ namespace Peak.Afflictions
     }
 
     // Stamina does not run out while it lasts.
-    public class Affliction_InfiniteStamina : Affliction
+    public class Affliction_InfiniteStamina : ClimbAffliction
     {
-        public float climbDelay;
-        public float bonusTime;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void UpdateEffect()
         {
-            climbDelay = 1f;
-            bonusTime = Mathf.Max(totalTime - timeElapsed, 0f);
+            DelayClimbing();
             if (character != null) character.infiniteStam = true;
         }
 
