@@ -159,7 +159,7 @@ static class Program
         var hands = scout.GetComponent<Peakle.PeakleHands>();
         foreach (var hand in hands.hands)
             Console.WriteLine($"{(hand.id == 0 ? "left" : "right")} hand: {(hand.grabbing ? $"holding {hand.kind} at {hand.point}" : "free")}"
-                + $" grip {hand.grip:0.00} item {(hand.item != null ? $"{hand.item.name} at {hand.item.transform.position}" : "none")}");
+                + $" part at {scout.GetBodypartRig(hand.Bodypart).position} grip {hand.grip:0.00} item {(hand.item != null ? $"{hand.item.name} at {hand.item.transform.position}" : "none")}");
         var player = scout.player;
         string Slot(ItemSlot s) => s.IsEmpty() ? "-" : s.GetPrefabName();
         var bag = player.backpackSlot.IsEmpty() || !player.backpackSlot.data.TryGetDataEntry(DataEntryKey.ItemSlots, out BackpackData b)

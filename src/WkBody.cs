@@ -109,7 +109,8 @@ internal class WkBody
         }
     }
 
-    /// <summary>The game's ragdoll follows the body: its hip to Position, its parts at the body's velocity.</summary>
+    /// <summary>The game's ragdoll follows the body: its hip to Position, its parts at the body's velocity,
+    /// and each holding hand's part pulled gently onto where that hand rests on its hold.</summary>
     public void DriveRagdoll(float dt)
     {
         var ragdoll = character.refs.ragdoll;
@@ -117,6 +118,14 @@ internal class WkBody
         var velocity = VelocityMetres;
         foreach (var part in ragdoll.partList)
             if (!part.Rig.isKinematic) part.Rig.linearVelocity = velocity;
+
+        foreach (var hand in character.GetComponent<PeakleHands>().hands)
+        {
+            if (!hand.grabbing) continue;
+            var rig = character.GetBodypartRig(hand.Bodypart);
+            var rest = hand.point + hand.normal * Plugin.HandSurfaceOffset.Value;
+            rig.MovePosition(Vector3.Lerp(rig.position, rest, Plugin.HandPullForce.Value * dt));
+        }
     }
 
     private void Touch(Vector3 normal)

@@ -218,8 +218,8 @@ public class ClimbTests
         Assert.False(hand.grabbing);
     }
 
-    // J17: the arm reaches for its hold, stretches onto it only while drawn; hanging in the air the walk
-    // animation is zeroed and the crouch follows Hold Still.
+    // J17: the arm reaches for its hold, stretches onto it only while drawn, and its part is pulled toward it;
+    // hanging in the air the walk animation is zeroed and the crouch follows Hold Still.
     [Fact]
     public void ArmsReachForHoldsStretchOnlyWhileDrawnAndHangingStillCrouches()
     {
@@ -237,6 +237,11 @@ public class ClimbTests
         Canvas.willRenderCanvases -= record;
         Near(onWall, drawn);
         Assert.True(Vector3.Distance(drawn, bone.position) > 0.2f, "restored after drawing");
+        float Gap() { w.Run(0.3f); return Vector3.Distance(onWall, bone.position); }
+        var pulled = Gap();
+        Plugin.HandPullForce.Value = 0f;
+        try { Assert.True(Gap() > pulled + 0.01f, "the hand's part is pulled toward its hold"); }
+        finally { Plugin.HandPullForce.Value = (float)Plugin.HandPullForce.DefaultValue; }
 
         w.Move(0f, 1f);
         w.Press(Still);

@@ -221,7 +221,9 @@ public class CharacterAnimations : MonoBehaviour
         goal = rest[shoulderType] + Vector3.ClampMagnitude(goal - rest[shoulderType], 0.6f); // an arm reaches 0.6 m
         var handLocal = Vector3.Lerp(rest[handType], goal, weight);
         var bent = Vector3.Lerp(rest[shoulderType], handLocal, 0.5f) + Vector3.down * 0.1f;
-        hand.transform.localPosition = handLocal;
+        // The ragdoll hand goes halfway there each frame (the game's ragdoll follows its animation by force),
+        // so a pull on it still shows.
+        hand.transform.localPosition = Vector3.Lerp(hand.transform.localPosition, handLocal, 0.5f);
         elbow.transform.localPosition = Vector3.Lerp(rest[elbowType], bent, weight);
     }
 }
