@@ -141,7 +141,9 @@ static class Program
             case ("pass", 2) when w[1] == "out": scout.PassOut(); break;
             case ("die", 1): scout.Die(); break;
             case ("room", 2) when w[1] == "create": PhotonNetwork.CreateRoom("peakle"); break;
-            case ("room", 2) when w[1] == "join": PhotonNetwork.JoinRoom("peakle"); break;
+            case ("room", 2) when w[1] == "join":
+                if (!PhotonNetwork.JoinRoom("peakle")) throw new InvalidOperationException("no room to join: 'room create' makes it");
+                break;
             case ("room", 2) when w[1] == "leave": PhotonNetwork.LeaveRoom(); break;
             case ("show", 1): Show(); break;
             default: throw new ArgumentException($"unknown command or wrong arguments: '{string.Join(' ', w)}'");

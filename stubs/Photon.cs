@@ -151,11 +151,14 @@ namespace Photon.Pun
         public static Player MasterClient => master ?? local;
         public static bool IsMasterClient => MasterClient == local;
 
-        // stand-in: a room we create (we are master, actor 1).
-        public static bool CreateRoom(string roomName) => Enter(roomName, false);
+        // stand-in: the rooms made so far, by name; a room stays, with its properties, when we leave it.
+        static readonly Dictionary<string, Room> rooms = new();
 
-        // stand-in: a room someone else made: actor 1 is master, we are actor 2.
-        public static bool JoinRoom(string roomName) => Enter(roomName, true);
+        // stand-in: a new room under that name (we are master, actor 1).
+        public static bool CreateRoom(string roomName) => Enter(rooms[roomName] = new Room(), false);
+
+        // stand-in: the room of that name, made by someone else: actor 1 is master, we are actor 2.
+        public static bool JoinRoom(string roomName) => rooms.TryGetValue(roomName, out var room) && Enter(room, true);
 
         public static bool LeaveRoom(bool becomeInactive = true)
         {
@@ -165,12 +168,12 @@ namespace Photon.Pun
             return true;
         }
 
-        static bool Enter(string roomName, bool joined)
+        static bool Enter(Room room, bool joined)
         {
             LeaveRoom();
             local.ActorNumber = joined ? 2 : 1;
             master = joined ? Remote(1) : null;
-            CurrentRoom = new Room();
+            CurrentRoom = room;
             return true;
         }
 

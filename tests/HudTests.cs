@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using ExitGames.Client.Photon;
 using Peakle;
 using Photon.Pun;
 using TMPro;
@@ -161,7 +160,7 @@ public class HudTests(Host host)
         Assert.StartsWith("<sprite", Prompt(Action.Jump));
     }
 
-    // J20: alone the local value counts; a host publishes its values; a client uses the host's.
+    // J20: alone the local value counts; a host publishes its values; a client joining the room uses the host's.
     [Fact]
     public void GameplaySettingsComeFromTheHost()
     {
@@ -169,11 +168,14 @@ public class HudTests(Host host)
         world.Look(0f, 0f);
         // Alone: a smaller world scale leaves the wall out of reach.
         Reload("World Scale = 0.85", "World Scale = 0.6");
-        world.Press("<Mouse>/leftButton");
-        world.Run(0.2f);
-        Assert.False(world.Hands.hands[0].grabbing);
-        world.Release("<Mouse>/leftButton");
-        Reload("World Scale = 0.6", "World Scale = 0.85");
+        try
+        {
+            world.Press("<Mouse>/leftButton");
+            world.Run(0.2f);
+            Assert.False(world.Hands.hands[0].grabbing);
+            world.Release("<Mouse>/leftButton");
+        }
+        finally { Reload("World Scale = 0.6", "World Scale = 0.85"); }
         world.Run(0.5f);
         world.Press("<Mouse>/leftButton");
         world.Run(0.2f);
@@ -184,17 +186,18 @@ public class HudTests(Host host)
         var (key, values) = PhotonNetwork.CurrentRoom.CustomProperties.Select(p => (p.Key, p.Value as float[])).Single();
         Assert.Equal(0.85f, values[Plugin.WkScale.Index]);
         Plugin.Pace.Entry.Value = 1f;
-        world.Run(0.05f);
-        Assert.Equal(1f, ((float[])PhotonNetwork.CurrentRoom.CustomProperties[key])[Plugin.Pace.Index]);
-        Plugin.Pace.Entry.Value = (float)Plugin.Pace.Entry.DefaultValue;
-        PhotonNetwork.LeaveRoom();
+        try
+        {
+            world.Run(0.05f);
+            Assert.Equal(1f, ((float[])PhotonNetwork.CurrentRoom.CustomProperties[key])[Plugin.Pace.Index]);
+            PhotonNetwork.LeaveRoom();
+        }
+        finally { Plugin.Pace.Entry.Value = (float)Plugin.Pace.Entry.DefaultValue; }
 
-        PhotonNetwork.JoinRoom("client");
-        var host = values.Select(v => v + 0.1f).ToArray();
-        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { [key] = host });
+        // The room stays; joined again as a client, the host's value counts over the local one.
+        PhotonNetwork.JoinRoom("host");
         world.Run(0.05f);
-        Assert.Equal(host[Plugin.SlideDamping.Index], Plugin.SlideDamping.Value);
-        Assert.Equal(host[Plugin.ScoutMass.Index], Plugin.ScoutMass.Value);
+        Assert.Equal(1f, Plugin.Pace.Value);
     }
 
     // J21: the plug-in's logo on the main menu with the setting on; the game's with it off.
