@@ -20,11 +20,6 @@ namespace BepInEx
         public Version Version { get; } = System.Version.TryParse(Version, out var v) ? v : new Version(0, 0);
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal init; }
-    }
-
     public static class Paths
     {
         // stand-in: settable.
@@ -33,7 +28,6 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
 
@@ -42,7 +36,6 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
                 ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute");
-            Info = new PluginInfo { Metadata = meta };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
@@ -128,7 +121,7 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs());
             if (SaveOnConfigSet && !reloading) Save();
         }
     }
@@ -157,7 +150,6 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -173,7 +165,6 @@ namespace BepInEx.Configuration
         }
 
         public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => $"# Acceptable value range: From {ConfigText.Write(MinValue)} to {ConfigText.Write(MaxValue)}";
     }
 
@@ -233,7 +224,7 @@ namespace BepInEx.Configuration
                 var clamped = (T)ClampValue(value);
                 if (EqualityComparer<T>.Default.Equals(this.value, clamped)) return;
                 this.value = clamped;
-                SettingChanged?.Invoke(this, new SettingChangedEventArgs(this));
+                SettingChanged?.Invoke(this, new SettingChangedEventArgs());
                 ConfigFile.OnSettingChanged(this);
             }
         }
@@ -244,10 +235,7 @@ namespace BepInEx.Configuration
         internal override void Load(string text) { if (TryParse(text, out var parsed)) value = (T)ClampValue(parsed); }
     }
 
-    public sealed class SettingChangedEventArgs(ConfigEntryBase changedSetting) : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; } = changedSetting;
-    }
+    public sealed class SettingChangedEventArgs : EventArgs { }
 
     // Value <-> file text (invariant culture; strings escaped onto one line).
     static class ConfigText
@@ -274,7 +262,7 @@ namespace BepInEx.Configuration
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public class ManualLogSource(string sourceName)
     {
@@ -292,8 +280,6 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

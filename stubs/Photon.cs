@@ -25,8 +25,6 @@ namespace Photon.Realtime
     {
         public int ActorNumber { get; internal set; } = actorNumber;
         public readonly bool IsLocal = isLocal;
-        public string NickName { get; set; } = $"Scout {actorNumber}";
-        public bool IsMasterClient => PhotonNetwork.MasterClient == this;
     }
 
     public class Room
@@ -53,7 +51,7 @@ namespace Photon.Pun
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute { }
 
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others, MasterClient, OthersBuffered }
 
     public class PhotonView : MonoBehaviour
     {
@@ -71,7 +69,6 @@ namespace Photon.Pun
 
         // No owner set means the local player. stand-in: settable.
         public Player Owner { get => owner ?? PhotonNetwork.LocalPlayer; set => owner = value; }
-        public int OwnerActorNr { get => Owner.ActorNumber; set => owner = PhotonNetwork.FindPlayer(value); } // stand-in: settable
         public bool IsMine => Owner.IsLocal;
 
         void Awake()
@@ -86,7 +83,6 @@ namespace Photon.Pun
         void Unregister() { if (views.TryGetValue(viewId, out var v) && ReferenceEquals(v, this)) views.Remove(viewId); }
 
         public static PhotonView Find(int viewID) => views.TryGetValue(viewID, out var v) && v != null ? v : null;
-        public static PhotonView Get(Component component) => component == null ? null : component.GetComponentInParent<PhotonView>(true);
 
         // Only this client exists: Others reach nobody; MasterClient only when we are master.
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
@@ -143,7 +139,6 @@ namespace Photon.Pun
         static readonly Dictionary<string, GameObject> prefabs = new();
         static Player master;
 
-        public static bool OfflineMode { get; set; }
         public static Room CurrentRoom { get; private set; }
         public static bool InRoom => CurrentRoom != null;
         public static Player LocalPlayer => local;
@@ -176,9 +171,6 @@ namespace Photon.Pun
 
         // stand-in: another client's player.
         public static Player AddRemotePlayer() => Remote(remotes.Select(p => p.ActorNumber).Append(local.ActorNumber).Max() + 1);
-
-        internal static Player FindPlayer(int actorNumber)
-            => actorNumber == local.ActorNumber ? local : remotes.FirstOrDefault(p => p.ActorNumber == actorNumber) ?? Remote(actorNumber);
 
         static Player Remote(int actorNumber)
         {

@@ -94,12 +94,9 @@ public class CharacterAfflictions : MonoBehaviour
 // Run options chosen for the ascent.
 public static class RunSettings
 {
-    public enum SETTINGTYPE { DefenceMulti, HungerMulti, FallDamage, StaminaMulti }
+    public enum SETTINGTYPE { DefenceMulti }
 
     private static readonly Dictionary<SETTINGTYPE, int> values = new();
-
-    // stand-in: lets the example change a run setting.
-    public static void SetValue(SETTINGTYPE type, int value) => values[type] = value;
 
     public static int GetValue(SETTINGTYPE type, bool useDefault)
         => !useDefault && values.TryGetValue(type, out var value) ? value : 1;

@@ -161,8 +161,6 @@ public class BackpackOnBackVisuals : BackpackVisuals, IInteractible
 
     public string GetInteractionText() => "stash";
     public string GetName() => Worn ? Slot.prefab.UIData.itemName : "Backpack";
-    public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
 }
 
 // The backpack a scout wears: its visuals, stashing into it, the rocket and the jetpack.

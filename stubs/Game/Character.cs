@@ -69,7 +69,7 @@ public class Character : MonoBehaviour
         var animHip = hip.transform.Find("AnimationHip");
         refs = new CharacterRefs
         {
-            ragdoll = ragdoll, hip = hip, head = ragdoll.Find(BodypartType.Head),
+            ragdoll = ragdoll, hip = hip,
             animationHipTransform = animHip, animationLookTransform = hip.transform.Find("AnimationLook"),
             IKHandTargetLeft = animHip.Find("IKHandTargetLeft"), IKHandTargetRight = animHip.Find("IKHandTargetRight"),
         };
@@ -227,7 +227,7 @@ public class CharacterRefs
 {
     public PhotonView view;
     public CharacterRagdoll ragdoll;
-    public Bodypart hip, head;
+    public Bodypart hip;
     public Animator animator;
     public CharacterMovement movement;
     public CharacterItems items;
@@ -238,8 +238,6 @@ public class CharacterRefs
     public CharacterAnimations animations;
     public CharacterCarrying carriying;
     public CharacterBackpackHandler backpackHandler;
-    public CharacterSyncer syncer;
-    public CharacterInteractible interactible;
     public IKWeight ikRig = new(), ikLeft = new(), ikRight = new();
     public Transform IKHandTargetLeft, IKHandTargetRight, animationLookTransform, animationHipTransform;
 }
@@ -453,29 +451,8 @@ public class CharacterSyncer : MonoBehaviour
 
     public Optionable<SyncData> RemoteValue = Optionable<SyncData>.None;
     public float sinceLastPackageUpdate;
-    private Character character;
-
-    private void Awake() => character = GetComponent<Character>();
-
-    // stand-in: a package from the owner arrives.
-    public void Receive(SyncData package)
-    {
-        RemoteValue = Optionable<SyncData>.Some(package);
-        sinceLastPackageUpdate = 0f;
-    }
-
-    // stand-in: what the owner would send.
-    public SyncData GetLocalData() => new() { hipLocation = character.refs.hip.Rig.position };
 
     private void Update() => sinceLastPackageUpdate += Time.deltaTime;
-
-    // A remote scout's body eases toward the last received hip position.
-    private void FixedUpdate()
-    {
-        if (character.IsLocal || RemoteValue.IsNone || character.data.carrier != null) return;
-        var hip = character.refs.hip.Rig.position;
-        character.refs.ragdoll.MoveAllRigsInDirection((RemoteValue.Value.hipLocation - hip) * Mathf.Clamp01(Time.fixedDeltaTime * 10f));
-    }
 }
 
 // Carrying a knocked-out scout on the back (the carried scout's movement follows the carrier).

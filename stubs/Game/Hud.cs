@@ -16,7 +16,6 @@ public class GUIManager : MonoBehaviour
     public TextMeshProUGUI interactPromptText, interactNameText;
     public GameObject interactPrompt; // stand-in: the group shown while something can be interacted with
     public StaminaBar bar;
-    public UI_UseItemProgress useItemProgress; // stand-in
     public bool windowBlockingInput;
 
     protected void Awake() => instance = this;
@@ -48,7 +47,7 @@ public class GUIManager : MonoBehaviour
         gui.backpack = InventoryItemUI.Create(hotbar, 3, 250f, InputSpriteData.InputAction.Backpack);
         gui.bar = StaminaBar.Create(Ui.Rect("BarGroup", rt, new Vector2(600f, 30f), new Vector2(0f, -380f)));
 
-        var ring = gui.useItemProgress = Ui.Rect("UseItemProgress", rt, new Vector2(80f, 80f), Vector2.zero).gameObject.AddComponent<UI_UseItemProgress>();
+        var ring = Ui.Rect("UseItemProgress", rt, new Vector2(80f, 80f), Vector2.zero).gameObject.AddComponent<UI_UseItemProgress>();
         ring.empty = Ui.Image("Empty", ring.transform, new Vector2(80f, 80f), Vector2.zero, new Color(1f, 1f, 1f, 0.25f));
         ring.fill = Ui.Image("Fill", ring.transform, new Vector2(80f, 80f), Vector2.zero, Color.white);
         foreach (var image in new[] { ring.empty, ring.fill })
@@ -166,7 +165,7 @@ public class StaminaBar : MonoBehaviour
             var color = petrify ? Color.grey : new Color(0.55f + 0.45f * Mathf.Cos(h), 0.55f + 0.45f * Mathf.Cos(h - 2.1f), 0.55f + 0.45f * Mathf.Cos(h + 2.1f));
             var fill = Ui.Image(petrify ? "Petrify" : type.ToString(), group, new Vector2(0f, size.y), Vector2.zero, color);
             var affliction = fill.gameObject.AddComponent<BarAffliction>();
-            (affliction.afflictionType, affliction.isPetrify, affliction.fill) = (type, petrify, fill);
+            (affliction.afflictionType, affliction.isPetrify) = (type, petrify);
             affliction.icon = Ui.Image("Icon", fill.transform, new Vector2(24f, 24f), new Vector2(0f, 28f), Color.white);
             fill.gameObject.SetActive(false);
         }
@@ -198,7 +197,7 @@ public class BarAffliction : MonoBehaviour
 {
     public CharacterAfflictions.STATUSTYPE afflictionType;
     public bool isPetrify;
-    public Image icon, fill;
+    public Image icon;
     public float size; // stand-in: its width on the bar
 }
 
@@ -245,7 +244,7 @@ public class InputIcon : MonoBehaviour
 // The control icons: a sprite tag per control path, and the game's own binding per action.
 public class InputSpriteData
 {
-    public enum InputAction { Interact, Interact_OLD, UsePrimary, UseSecondary, Drop, Throw, Slot1, Slot2, Slot3, Backpack, OpenBackpack, Scroll, ScrollButton, Jump, Crouch, Sprint, Emote, Pause }
+    public enum InputAction { Interact, Interact_OLD, UsePrimary, UseSecondary, Drop, Throw, Slot1, Slot2, Slot3, Backpack, OpenBackpack, Scroll, ScrollButton, Jump }
 
     public TMP_SpriteAsset keyboardSprites = Atlas("Keyboard"), ps5Sprites = Atlas("PS5"), xboxSprites = Atlas("Xbox"), switchSprites = Atlas("Switch");
 
@@ -253,14 +252,13 @@ public class InputSpriteData
     private static readonly string[] keyboardPaths =
     {
         "<Keyboard>/f", "<Keyboard>/e", "<Mouse>/leftButton", "<Mouse>/rightButton", "<Keyboard>/g", "<Keyboard>/g", "<Keyboard>/1", "<Keyboard>/2",
-        "<Keyboard>/3", "<Keyboard>/4", "<Keyboard>/tab", "<Mouse>/scroll", "<Mouse>/middleButton", "<Keyboard>/space", "<Keyboard>/c",
-        "<Keyboard>/leftShift", "<Keyboard>/r", "<Keyboard>/escape"
+        "<Keyboard>/3", "<Keyboard>/4", "<Keyboard>/tab", "<Mouse>/scroll", "<Mouse>/middleButton", "<Keyboard>/space"
     };
     private static readonly string[] gamepadPaths =
     {
         "<Gamepad>/buttonWest", "<Gamepad>/buttonWest", "<Gamepad>/rightTrigger", "<Gamepad>/leftTrigger", "<Gamepad>/buttonNorth", "<Gamepad>/buttonNorth",
         "<Gamepad>/dpad/left", "<Gamepad>/dpad/up", "<Gamepad>/dpad/right", "<Gamepad>/dpad/down", "<Gamepad>/dpad/down", "<Gamepad>/rightShoulder",
-        "<Gamepad>/leftShoulder", "<Gamepad>/buttonSouth", "<Gamepad>/buttonEast", "<Gamepad>/leftStickPress", "<Gamepad>/select", "<Gamepad>/start"
+        "<Gamepad>/leftShoulder", "<Gamepad>/buttonSouth"
     };
 
     // Controls that have an icon, per device (keys a-z and 0-9 besides these).

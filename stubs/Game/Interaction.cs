@@ -10,8 +10,6 @@ public interface IInteractible
     void Interact(Character interactor);
     string GetInteractionText();
     string GetName();
-    Vector3 Center();
-    Transform GetTransform();
 }
 
 // Interactions that take a held cast: Interact on press, then Interact_CastFinished after interactTime of holding.
@@ -36,9 +34,6 @@ public class Interaction : MonoBehaviour
     public float range = 3f, radius = 0.1f;
 
     private readonly RaycastHit[] hits = new RaycastHit[32];
-
-    // stand-in: the interaction without a HUD (GUIManager.Create adds one to the HUD object).
-    public static Interaction Create() => instance != null ? instance : new GameObject("Interaction").AddComponent<Interaction>();
 
     protected void Awake() => instance = this;
     protected void OnDestroy() { if (instance == this) instance = null; }
@@ -121,8 +116,6 @@ public class CharacterInteractible : MonoBehaviour, IInteractible
     public void Interact(Character interactor) { }
     public string GetInteractionText() => character.data.fullyPassedOut ? "carry" : "feed";
     public string GetName() => "Scout";
-    public Vector3 Center() => character.Center;
-    public Transform GetTransform() => transform;
 }
 
 // A fire that cooks the interactor's current item over a held cast.
@@ -177,6 +170,4 @@ public class Campfire : MonoBehaviour, IInteractibleConstant
 
     public string GetInteractionText() => "cook";
     public string GetName() => "Campfire";
-    public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
 }

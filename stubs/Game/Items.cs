@@ -13,7 +13,7 @@ public enum ItemState { Ground, Held, InBackpack }
 [Serializable]
 public class ItemUIData { public string itemName; public bool canDrop = true, canPocket = true, canBackpack = true; public Texture2D icon; public Texture2D GetIcon() => icon; }
 
-public enum DataEntryKey : byte { ItemSlots, CurrentCharge, JetpackFuel, Cooking, Fuel, FlareActive }
+public enum DataEntryKey : byte { ItemSlots, CurrentCharge, JetpackFuel, Cooking, FlareActive }
 
 // One piece of per-item data; it writes itself so the inventory sync can carry it.
 public abstract class DataEntryValue
@@ -133,10 +133,7 @@ public class Item : MonoBehaviour, IInteractible
         cooking = GetComponent<ItemCooking>();
         data = new ItemInstanceData(); // its own until a slot's data arrives
         PrepareData(data);
-        OnAwake();
     }
-
-    protected virtual void OnAwake() { }
 
     // Fills the entries this kind of item needs (a backpack's slots, a jetpack's fuel); also called on prefabs.
     public virtual void PrepareData(ItemInstanceData instanceData) { }
@@ -300,8 +297,6 @@ public class Item : MonoBehaviour, IInteractible
 
     public string GetInteractionText() => "pick up";
     public string GetName() => GetItemName(data);
-    public Vector3 Center() => transform.position;
-    public Transform GetTransform() => transform;
 
     public string GetItemName(ItemInstanceData data = null)
     {
@@ -333,19 +328,8 @@ public class Action_Consume : ItemAction
     }
 }
 
-// Eaten, then what is left (a core, a peel) drops where it was held.
-public class Action_ConsumeAndSpawn : Action_Consume
-{
-    public string itemToSpawn;
-
-    public override void RunAction()
-    {
-        var at = item.transform;
-        var (position, rotation) = (at.position, at.rotation);
-        base.RunAction();
-        if (!string.IsNullOrEmpty(itemToSpawn)) ItemDatabase.Spawn(itemToSpawn, position, rotation);
-    }
-}
+// Eaten; in the game what is left (a core, a peel) then drops where it was held.
+public class Action_ConsumeAndSpawn : Action_Consume { }
 
 // A flare lights once; the lit state is in the item's data so it survives stashing.
 public class Action_Flare : ItemAction
@@ -384,15 +368,13 @@ public class ItemCooking : MonoBehaviour
 {
     public bool canBeCooked = true;
     public int timesCooked;
-    public bool isCooking; // stand-in: the cooking visuals are on
 
-    public void StartCookingVisuals() => isCooking = true;
-    public void CancelCookingVisuals() => isCooking = false;
+    public void StartCookingVisuals() { }
+    public void CancelCookingVisuals() { }
 
     // Once more over the fire, written into the item's data (which its slot shares).
     public void FinishCooking()
     {
-        isCooking = false;
         var item = GetComponent<Item>();
         timesCooked = TimesCooked(item.data) + 1;
         item.data.GetOrAdd<IntItemData>(DataEntryKey.Cooking).Value = timesCooked;
@@ -407,18 +389,11 @@ public class ItemCooking : MonoBehaviour
     };
 }
 
-// Opened and closed with the primary use; the scroll turns pages while it is open.
+// Opened and closed with the primary use.
 public class Guidebook : Item
 {
     public bool isOpen;
-    public int page; // stand-in
     public Transform bookTransform;
-
-    protected override void OnAwake()
-    {
-        OnScrollForwardPressed = () => { if (isOpen) page++; };
-        OnScrollBackwardPressed = () => { if (isOpen && page > 0) page--; };
-    }
 
     public override bool CanUsePrimary() => itemState == ItemState.Held;
     protected override void RunActions() => isOpen = !isOpen;

@@ -229,10 +229,7 @@ public class CharacterAnimations : MonoBehaviour
 // The game's climbing settings and its grab rule.
 public class CharacterClimbing : MonoBehaviour
 {
-    public Character character;
     public float maxStaminaUsage = 0.2f, climbSpeedMod = 1f, climbingStamMinimumMultiplier = 1f;
-
-    private void Awake() => character = GetComponent<Character>();
 
     // Walls and overhangs can be held (40 degrees or more from up); flat ground cannot. Special surfaces always can.
     public bool AcceptableGrabAngle(Vector3 normal, Collider collider)
@@ -245,16 +242,10 @@ public class CharacterClimbing : MonoBehaviour
 
 public class CharacterRopeHandling : MonoBehaviour
 {
-    public Character character;
     public float staminaUsageUp = 0.1f;
-
-    private void Awake() => character = GetComponent<Character>();
 }
 
 public class CharacterVineClimbing : MonoBehaviour
 {
-    public Character character;
     public float staminaUsage = 0.1f;
-
-    private void Awake() => character = GetComponent<Character>();
 }

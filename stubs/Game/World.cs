@@ -6,7 +6,7 @@ using UnityEngine;
 
 public static class HelperFunctions
 {
-    public enum LayerType { TerrainMap, AllPhysical, Terrain, Map, Character, Item }
+    public enum LayerType { TerrainMap, AllPhysical, Terrain, Map, Character }
 
     // stand-in: the game's layer numbers.
     public const int DefaultLayer = 0, TerrainLayer = 6, MapLayer = 7, CharacterLayer = 8, ItemLayer = 9, RopeLayer = 10;
@@ -44,9 +44,8 @@ public class ClimbModifierSurface : MonoBehaviour
     public bool onlySlideDown;
     public float slipModifier;
     public float speedMultiplier = 1f;
-    public Action<Character> onClimbAction; // stand-in: what climbing here does
 
-    public void OnClimb(Character character) => onClimbAction?.Invoke(character);
+    public void OnClimb(Character character) { }
 }
 
 [Serializable]
@@ -98,8 +97,6 @@ public abstract class HangPoint : MonoBehaviour, IInteractible
     protected abstract void Grab(CharacterData data);
     public string GetInteractionText() => "grab";
     public abstract string GetName();
-    public Vector3 Center() => GetComponentInChildren<Collider>()?.bounds.center ?? transform.position;
-    public Transform GetTransform() => transform;
 
     protected static GameObject Make(string name, Vector3 position, Quaternion rotation, int layer)
     {
@@ -112,7 +109,6 @@ public abstract class HangPoint : MonoBehaviour, IInteractible
 // A length of rope; its parent Rope swings it.
 public class RopeSegment : HangPoint
 {
-    public Rope rope;
     protected override void Grab(CharacterData data) => data.isRopeClimbing = true;
     public override string GetName() => "Rope";
 }
@@ -148,7 +144,6 @@ public class Rope : MonoBehaviour
             capsule.height = step;
             capsule.direction = 1;
             var segment = go.AddComponent<RopeSegment>();
-            segment.rope = rope;
             rope.segments.Add(segment);
         }
         return rope;

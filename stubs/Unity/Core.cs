@@ -6,7 +6,7 @@ using System.Linq;
 namespace UnityEngine;
 
 public enum FindObjectsInactive { Exclude, Include }
-public enum FindObjectsSortMode { None, InstanceID }
+public enum FindObjectsSortMode { None }
 
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class DefaultExecutionOrder(int order) : Attribute { public int order = order; }
@@ -34,7 +34,6 @@ public class Object
     // Assets (textures, sprites...) are cloned shallowly.
     internal Object CloneAsset() { var c = (Object)MemberwiseClone(); c.id = ++nextId; c.name = name + "(Clone)"; return c; }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, null, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Clone(original, null, position, rotation);
 
@@ -110,7 +109,6 @@ public sealed class GameObject : Object
 
     public T GetComponent<T>() { foreach (var c in comps) if (c is T t && !c.destroyed) return t; return default; }
     public Component GetComponent(Type type) => comps.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T[] GetComponents<T>() => comps.Where(c => !c.destroyed).OfType<T>().ToArray();
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Engine.Subtree(this, includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
@@ -127,7 +125,6 @@ public class Component : Object
     public override string name { get => go?.name; set { if (go != null) go.name = value; } }
     public T GetComponent<T>() => go.GetComponent<T>();
     public Component GetComponent(Type type) => go.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
     public T[] GetComponents<T>() => go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);

@@ -60,17 +60,6 @@ public static class Engine
         for (var i = Math.Max(1, (int)MathF.Round(seconds * 60f)); i > 0; i--) Frame();
     }
 
-    // stand-in: destroys every object and resets time and input.
-    public static void Reset()
-    {
-        foreach (var g in objects.ToList()) if (g.tr.parentT == null) DestroyNow(g);
-        objects.Clear(); behaviours.Clear(); pendingStart.Clear(); pendingDestroy.Clear();
-        accumulator = Time.timeV = Time.frameDt = Time.fixedTimeV = 0f;
-        Time.frameCount = 0;
-        Time.timeScale = 1f;
-        InputSystem.InputSystem.ResetState();
-    }
-
     internal static Component Create(Type t, GameObject go)
     {
         var prev = constructing;

@@ -10,10 +10,8 @@ namespace UnityEngine.InputSystem.Controls
     public abstract class InputControl
     {
         internal readonly Dictionary<string, InputControl> kids = new(StringComparer.OrdinalIgnoreCase);
-        public string name { get; internal set; }
         public InputDevice device { get; internal set; }
         public InputControl parent { get; internal set; }
-        internal abstract void Reset();
     }
 
     public class ButtonControl : InputControl
@@ -30,7 +28,6 @@ namespace UnityEngine.InputSystem.Controls
             value = v;
             if (isPressed != was) _ = was ? releaseFrame = Time.frameCount + 1 : pressFrame = Time.frameCount + 1;
         }
-        internal override void Reset() => (value, pressFrame, releaseFrame) = (0f, -1, -1);
     }
 
     // x/y axes and up/down/left/right directions; on a d-pad the direction buttons drive it.
@@ -47,13 +44,12 @@ namespace UnityEngine.InputSystem.Controls
                 K(n).Set(n.Length == 1 ? x : MathF.Max(0f, x));
         }
         internal void FromButtons() => Set(new Vector2(K("right").value - K("left").value, K("up").value - K("down").value));
-        internal override void Reset() { value = Vector2.zero; foreach (var k in kids.Values) k.Reset(); }
     }
 }
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public abstract class InputDevice
     {
@@ -62,11 +58,11 @@ namespace UnityEngine.InputSystem
         protected InputDevice(string name, IEnumerable<string> buttons, params string[] vectors)
         {
             this.name = name;
-            foreach (var b in buttons) controls[b] = new ButtonControl { name = b, device = this };
+            foreach (var b in buttons) controls[b] = new ButtonControl { device = this };
             foreach (var v in vectors)
             {
-                var c = new Vector2Control { name = v, device = this, isDelta = v is "delta" or "scroll", isDpad = v == "dpad" };
-                foreach (var k in "x y up down left right".Split(' ')) c.kids[k] = new ButtonControl { name = k, device = this, parent = c };
+                var c = new Vector2Control { device = this, isDelta = v is "delta" or "scroll", isDpad = v == "dpad" };
+                foreach (var k in "x y up down left right".Split(' ')) c.kids[k] = new ButtonControl { device = this, parent = c };
                 controls[v] = c;
             }
         }
@@ -100,26 +96,16 @@ namespace UnityEngine.InputSystem
             "dpad", "leftStick", "rightStick") { }
     }
 
-    public struct InputBinding
-    {
-        public string path { get; set; }
-    }
-
     public struct BindingSyntax { }
 
-    // Enabling or disabling an action does so to its whole map.
-    public class InputAction : IDisposable
+    // An action is enabled with its whole map.
+    public class InputAction
     {
-        internal readonly List<InputBinding> list = new();
         internal readonly List<InputControl> bound = new();
         internal InputActionMap map;
         public string name { get; }
-        public IReadOnlyList<InputBinding> bindings => list;
         public bool enabled => map.enabled;
         internal InputAction(string name, InputActionMap map) => (this.name, this.map) = (name, map);
-        public void Enable() => map.Enable();
-        public void Disable() => map.Disable();
-        public void Dispose() => Disable();
 
         // A bound stick counts as pressed past half way.
         IEnumerable<ButtonControl> Buttons => enabled ? bound.OfType<ButtonControl>() : Enumerable.Empty<ButtonControl>();
@@ -163,7 +149,6 @@ namespace UnityEngine.InputSystem
         {
             if (action.enabled) throw new InvalidOperationException($"Cannot add a binding to action '{action.name}' while it is enabled");
             action.bound.Add(InputSystem.Resolve(path));
-            action.list.Add(new InputBinding { path = path });
             return default;
         }
     }
@@ -221,11 +206,6 @@ namespace UnityEngine.InputSystem
         {
             foreach (var v in devices.SelectMany(d => d.controls.Values).OfType<Vector2Control>())
                 if (v.isDelta && v.value != Vector2.zero && Time.frameCount >= v.setFrame) v.Set(Vector2.zero);
-        }
-        internal static void ResetState()
-        {
-            foreach (var c in devices.SelectMany(d => d.controls.Values)) c.Reset();
-            lastDevice = Keyboard.current;
         }
     }
 }

@@ -17,21 +17,14 @@ public static class Mathf
         MathF.Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = t * t * (3f - 2f * t); return from + (to - from) * t; }
     public static float Pow(float f, float p) => MathF.Pow(f, p);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Min(float a, float b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static float Sign(float f) => f >= 0f ? 1f : -1f; // Sign(0) is 1, as in Unity
-    public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
     static readonly CultureInfo inv = CultureInfo.InvariantCulture;
     internal static string F(string format, params object[] args) => string.Format(inv, format, args);
 }
@@ -43,12 +36,9 @@ public struct Vector2(float x, float y)
     public static Vector2 one => new(1, 1);
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -66,7 +56,6 @@ public struct Vector3(float x, float y, float z)
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
     public static Vector3 down => new(0, -1, 0);
-    public static Vector3 left => new(-1, 0, 0);
     public static Vector3 right => new(1, 0, 0);
     public static Vector3 forward => new(0, 0, 1);
     public static Vector3 back => new(0, 0, -1);
@@ -78,7 +67,6 @@ public struct Vector3(float x, float y, float z)
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector3 normalized => Normalize(this);
-    public void Normalize() => this = Normalize(this);
     public static Vector3 Normalize(Vector3 value) { var m = value.magnitude; return m > 1e-5f ? value / m : zero; }
     public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
@@ -113,12 +101,6 @@ public struct Vector3(float x, float y, float z)
     public override string ToString() => Mathf.F("({0:F2}, {1:F2}, {2:F2})", x, y, z);
 }
 
-public struct Vector4(float x, float y, float z, float w)
-{
-    public float x = x, y = y, z = z, w = w;
-    public override string ToString() => Mathf.F("({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
-}
-
 public struct Quaternion(float x, float y, float z, float w)
 {
     public float x = x, y = y, z = z, w = w;
@@ -136,8 +118,6 @@ public struct Quaternion(float x, float y, float z, float w)
         var t = 2f * Vector3.Cross(u, point);
         return point + rotation.w * t + Vector3.Cross(u, t);
     }
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Normalize(Quaternion q) { var m = MathF.Sqrt(Dot(q, q)); return m < 1e-8f ? identity : new(q.x / m, q.y / m, q.z / m, q.w / m); }
     public static Quaternion Inverse(Quaternion rotation) { var q = rotation; var n = Dot(q, q); return n < 1e-12f ? identity : new(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
@@ -151,22 +131,6 @@ public struct Quaternion(float x, float y, float z, float w)
     }
     // Unity applies Z, then X, then Y.
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            // Decompose R = Ry·Rx·Rz from the rotated basis.
-            var (f, u, r) = (this * Vector3.forward, this * Vector3.up, this * Vector3.right);
-            var ex = MathF.Asin(Math.Clamp(-f.y, -1f, 1f));
-            var gimbal = MathF.Abs(f.y) >= 0.9999f;
-            var ey = gimbal ? MathF.Atan2(-r.z, r.x) : MathF.Atan2(f.x, f.z);
-            var ez = gimbal ? 0f : MathF.Atan2(r.y, u.y);
-            static float Wrap(float a) { a = a * Mathf.Rad2Deg % 360f; return a < 0 ? a + 360f : a; }
-            return new(Wrap(ex), Wrap(ey), Wrap(ez));
-        }
-        set => this = Euler(value);
-    }
     public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
     {
@@ -197,28 +161,6 @@ public struct Quaternion(float x, float y, float z, float w)
         }
         var c = Vector3.Cross(a, b);
         return Normalize(new(c.x, c.y, c.z, 1f + d));
-    }
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        var d = MathF.Min(MathF.Abs(Dot(Normalize(a), Normalize(b))), 1f);
-        return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        a = Normalize(a); b = Normalize(b);
-        var d = Dot(a, b);
-        if (d < 0) { b = new(-b.x, -b.y, -b.z, -b.w); d = -d; }
-        if (d > 0.9995f) return Lerp(a, b, t);
-        var th = MathF.Acos(d);
-        var (wa, wb) = (MathF.Sin((1 - t) * th) / MathF.Sin(th), MathF.Sin(t * th) / MathF.Sin(th));
-        return new(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-    }
-    public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        if (Dot(a, b) < 0) b = new(-b.x, -b.y, -b.z, -b.w);
-        return Normalize(new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
     }
     public override bool Equals(object other) => other is Quaternion q && x == q.x && y == q.y && z == q.z && w == q.w;
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -251,14 +193,12 @@ public struct Bounds(Vector3 center, Vector3 size)
     Vector3 c = center, e = size * 0.5f;
     public Vector3 center { get => c; set => c = value; }
     public Vector3 extents { get => e; set => e = value; }
-    public Vector3 size { get => e * 2f; set => e = value * 0.5f; }
     public Vector3 min => c - e;
     public Vector3 max => c + e;
     public void SetMinMax(Vector3 min, Vector3 max) { e = (max - min) * 0.5f; c = min + e; }
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
     public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
     public void Expand(float amount) => e += Vector3.one * (amount * 0.5f);
-    public bool Contains(Vector3 point) => ClosestPoint(point) == point;
     public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
     public bool Intersects(Bounds bounds)
     {
@@ -273,7 +213,6 @@ public struct Bounds(Vector3 center, Vector3 size)
 public struct Rect(float x, float y, float width, float height)
 {
     public float x = x, y = y, width = width, height = height;
-    public bool Contains(Vector2 point) => point.x >= x && point.x < x + width && point.y >= y && point.y < y + height;
     public override string ToString() => Mathf.F("(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }
 
@@ -282,10 +221,7 @@ public struct Color(float r, float g, float b, float a)
     public float r = r, g = g, b = b, a = a;
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1, 1, 1, 1);
-    public static Color black => new(0, 0, 0, 1);
-    public static Color red => new(1, 0, 0, 1);
     public static Color grey => new(0.5f, 0.5f, 0.5f, 1);
-    public static Color clear => new(0, 0, 0, 0);
     public static Color Lerp(Color a, Color b, float t)
     {
         t = Mathf.Clamp01(t);

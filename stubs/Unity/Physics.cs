@@ -5,19 +5,14 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+public enum QueryTriggerInteraction { Ignore, Collide }
+public enum RigidbodyInterpolation { None }
 
 public struct LayerMask
 {
     // The project's layers, as in Unity's tag manager.
     static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "Terrain", "Map", "Character", "Item", "Rope" };
-    public int value;
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static implicit operator LayerMask(int intVal) => new() { value = intVal };
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
-    public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
 }
 
 public struct RaycastHit
@@ -305,25 +300,11 @@ public class Rigidbody : Component
     public RigidbodyInterpolation interpolation;
     public Rigidbody() { all.Add(this); }
 
-    public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
     public void MovePosition(Vector3 position) => transform.position = position;
     public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-
-    // A force is applied at once as one fixed step's worth.
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-    {
-        if (isKinematic) return;
-        linearVelocity += mode switch
-        {
-            ForceMode.Force => force / mass * Time.fixedDeltaTime,
-            ForceMode.Acceleration => force * Time.fixedDeltaTime,
-            ForceMode.Impulse => force / mass,
-            _ => force,
-        };
-    }
 }
 
 public static class Physics
@@ -387,20 +368,12 @@ public static class Physics
         First(RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
     public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
         Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-    public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-    public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        Fill(RayHits(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
     public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
         First(SweepHits(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
     public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
         Fill(SweepHits(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
     public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
         First(SweepHits(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
-    public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        SweepHits(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
 
     public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
         Candidates(layerMask, queryTriggerInteraction).Where(c =>
@@ -408,11 +381,6 @@ public static class Physics
             c.Shape().SegmentToCore(point0, point1, out var q, out var k);
             return (q - k).magnitude <= radius + c.Shape().CoreRadius;
         }).ToArray();
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = default) =>
-        OverlapCapsule(position, position, radius, layerMask, queryTriggerInteraction);
-
-    public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance) =>
-        Geo.Penetration(colliderA.Make(positionA, rotationA, colliderA.transform.lossyScale), colliderB.Make(positionB, rotationB, colliderB.transform.lossyScale), out direction, out distance);
 
     // One fixed step: gravity, moving, then push-out from other objects' static colliders.
     internal static void Step(float dt)

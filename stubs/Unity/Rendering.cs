@@ -59,21 +59,14 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly Dictionary<int, float> floats = new();
-        readonly Dictionary<int, bool> bools = new();
         // FNV-1a hash of the name: stable across runs.
         public static int StringToHash(string name) => unchecked(Encoding.UTF8.GetBytes(name ?? "").Aggregate((int)2166136261, (h, b) => (h ^ b) * 16777619));
-        public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => floats[id] = value;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => floats.GetValueOrDefault(id);
-        public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => bools[id] = value;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
-        public bool GetBool(int id) => bools.GetValueOrDefault(id);
     }
 
     public class Material : Object { }
-    public class Font : Object { }
 
     public class Texture : Object
     {
@@ -103,8 +96,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
     }
 }
 
@@ -126,24 +118,17 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
-    public struct Scene
-    {
-        internal string sceneName;
-        public string name => sceneName ?? "";
-        public bool IsValid() => !string.IsNullOrEmpty(sceneName);
-    }
+    public struct Scene { }
 
     public static class SceneManager
     {
-        static string active = "Init";
         static readonly Dictionary<string, Action> builders = new();
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
         // stand-in: the builder of a scene's objects.
         public static void Register(string name, Action build) => builders[name] = build;
-        public static Scene GetActiveScene() => new() { sceneName = active };
         // Destroys the root objects not kept, then builds the scene.
         public static void LoadScene(string sceneName)
         {
@@ -154,9 +139,8 @@ namespace UnityEngine.SceneManagement
             }
             foreach (var g in Engine.objects.ToList())
                 if (!g.destroyed && g.tr.parentT == null && !g.dontDestroy && !g.isAsset) Engine.DestroyNow(g);
-            active = sceneName;
             build?.Invoke();
-            sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
         }
     }
 }

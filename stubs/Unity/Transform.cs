@@ -29,12 +29,9 @@ public class Transform : Component
         get => parentT == null ? lr : parentT.rotation * lr;
         set => lr = Quaternion.Normalize(parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value);
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     // Rotation between levels is ignored, as in Unity.
     public Vector3 lossyScale => parentT == null ? ls : Vector3.Scale(parentT.lossyScale, ls);
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     static Vector3 Div(Vector3 a, Vector3 s) => new(s.x == 0 ? 0 : a.x / s.x, s.y == 0 ? 0 : a.y / s.y, s.z == 0 ? 0 : a.z / s.z);
     public Vector3 TransformPoint(Vector3 position)
@@ -47,11 +44,8 @@ public class Transform : Component
         var v = parentT == null ? position : parentT.InverseTransformPoint(position);
         return Div(Quaternion.Inverse(lr) * (v - localPosition), ls);
     }
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
 
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform parent, bool worldPositionStays)
     {
         var p = parent;

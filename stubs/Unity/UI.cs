@@ -1,7 +1,7 @@
 // Stand-in for part of Unity UI (UnityEngine Canvas, RectTransformUtility; UnityEngine.UI graphics) and TextMeshPro (TMPro), written for this project's build.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
@@ -49,9 +49,9 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum Origin360 { Bottom, Right, Top, Left }
+        public enum Type { Sliced = 1, Filled = 3 }
+        public enum FillMethod { Radial360 }
+        public enum Origin360 { Bottom, Top = 2 }
         float fill = 1f;
         public Sprite sprite;
         public Type type;
@@ -72,7 +72,7 @@ namespace TMPro
 {
     using UnityEngine;
 
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
     public enum TextWrappingModes { NoWrap, Normal }
 
     public class TMP_FontAsset : ScriptableObject { }
