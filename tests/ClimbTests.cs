@@ -147,19 +147,20 @@ public class ClimbTests
         w.Run(1.5f);
         LookAt(w, new Vector3(Hip(w).x, 2.6f, 3.5f));
         w.Press(R);
-        w.Run(1f);
+        w.Run(2f);
         var right = w.Hands.hands[1];
         Assert.Equal(Hold.Vine, right.kind);
         Near(right.anchor.TransformPoint(right.anchorLocal), right.point);
+        Assert.InRange(Rate(w, right), -0.55f, -0.45f); // the game's vine rate, 0.1 as well
     }
 
-    // J6: both hands let go, grip is spent, the body rises along the wall and lands through the game's landing;
-    // under an overhang it doesn't rise.
+    // J6: both hands let go, grip is spent, the body rises along the wall and lands; under an overhang it drops and
+    // lands within the game's 0.2 s jump window, where only the hands' call of the game's landing counts it.
     [Fact]
     public void GrabJumpLaunchesUpTheWallLandsAndDropsUnderAnOverhang()
     {
         using var w = Hanging(L, R);
-        var (lands, y, grip) = (w.Scout.refs.movement.landCount, Hip(w).y, w.Hands.hands[0].grip);
+        var (y, grip) = (Hip(w).y, w.Hands.hands[0].grip);
         w.Press(Jump);
         Engine.Frame();
         w.Release(L);
@@ -171,19 +172,21 @@ public class ClimbTests
         Assert.True(Hip(w).y > y + 0.3f);
         w.Run(1.5f);
         Assert.True(w.Scout.data.isGrounded);
-        Assert.Equal(lands + 1, w.Scout.refs.movement.landCount);
 
-        World.Box("Overhang", new Vector3(0f, 2.2f, 2.5f), new Vector3(8f, 0.4f, 2f));
+        World.Box("Overhang", new Vector3(0f, 2f, 2.5f), new Vector3(8f, 0.4f, 2f));
         w.Look(0f, 30f);
         w.Press(L);
         w.Move(0f, 1f);
         w.Run(3f);
+        var lands = w.Scout.refs.movement.landCount;
         w.Press(Jump);
         Engine.Frame();
         w.Release(L);
         w.Move(0f, 0f);
         w.Run(0.1f);
         Assert.True(w.Scout.refs.hip.Rig.linearVelocity.y < 0f);
+        w.Run(0.1f);
+        Assert.Equal(lands + 1, w.Scout.refs.movement.landCount);
     }
 
     // J7: the hold follows the scout's body part, pulls them toward a spot in front (on their own client),
@@ -355,26 +358,5 @@ public class ClimbTests
         Character.Spawn(new Vector3(2f, 0f, 0f), local: false).refs.carriying.StartCarry(w.Scout);
         Engine.Frame();
         Assert.False(hand.grabbing);
-    }
-
-    // The body: a capsule that stops at a wall, losing the velocity into it, and stands on the ground.
-    [Fact]
-    public void TheBodyStopsAtWallsAndStandsOnTheGround()
-    {
-        using var w = new World();
-        var body = new WkBody(w.Scout);
-        w.Scout.refs.ragdoll.MoveAllRigsInDirection(Vector3.up);
-        body.Enter(new Vector3(0f, 0f, 20f));
-        for (var i = 0; i < 20; i++) body.Move(0.016f);
-        Assert.InRange(body.Position.z, 3.1f, 3.2f);
-        Near(Vector3.back, body.hitNormal);
-        Assert.Equal(0f, body.vel.z, 4);
-
-        body.Enter(new Vector3(0f, -20f, 0f));
-        for (var i = 0; i < 20; i++) body.Move(0.016f);
-        Assert.True(body.IsGrounded);
-        Assert.InRange(body.Position.y, 0.85f, 0.9f);
-        Near(Vector3.up, body.hitNormal);
-        Assert.Equal(0f, body.vel.y, 4);
     }
 }

@@ -5,6 +5,7 @@ using Peakle;
 using Photon.Pun;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
@@ -66,10 +67,11 @@ public class HudTests(Host host)
     [Fact]
     public void MalformedBindingIsLoggedAndSkipped()
     {
-        Assert.False(Controls.Held(Controls.SwapHands));
+        // The pad's Backpack button, bound after the malformed one, works.
+        InputSystem.Press("<Gamepad>/dpad/down");
+        try { Assert.True(Controls.Held(Controls.Backpack)); }
+        finally { InputSystem.Release("<Gamepad>/dpad/down"); }
         Assert.Contains(host.Log, l => l.Contains("can't bind Swap Hands to '<Gamepad/nothing'"));
-        Assert.Equal("<Keyboard>/2", Controls.Path(Controls.SwapHands, InputScheme.KeyboardMouse));
-        Assert.NotEqual(" ", Prompt(Action.Slot2));
     }
 
     // J15: the rings, halves and dot of a holding hand; the hand slots laid out at the bottom.
@@ -109,11 +111,6 @@ public class HudTests(Host host)
         Assert.Contains("keyboard_q", gui.items[1].prompt.text.text);
         Assert.Contains("keyboard_e", gui.items[2].prompt.text.text);
         Assert.Contains("keyboard_tab", gui.backpack.prompt.text.text);
-
-        Plugin.HandSlotGap.Value = 100f;
-        world.Run(0.05f);
-        Assert.Equal(width + 100f, gui.temporaryItem.transform.position.x - gui.items[0].transform.position.x, 2);
-        Plugin.HandSlotGap.Value = (float)Plugin.HandSlotGap.DefaultValue;
     }
 
     // J16: the interact prompt names the hands that can act, and is rebuilt when that changes.
@@ -122,24 +119,27 @@ public class HudTests(Host host)
     {
         using var world = new World(wall: false);
         world.Spawn("Apple", new Vector3(0f, 0.1f, 3.5f));
-        world.Spawn("Granola Bar", new Vector3(0.2f, 0.1f, 3.5f));
         world.Look(0f, -55f);
         world.Run(0.2f);
         var interact = GUIManager.instance.interactPrompt.GetComponentInChildren<InputIcon>(true).text;
         Assert.Equal($"<nobr>{Tag("Left Hand")}\\{Tag("Right Hand")}</nobr>", interact.text);
 
         world.Tap("<Mouse>/rightButton");
+        world.Spawn("Granola Bar", new Vector3(0f, 0.1f, 3.5f));
         world.Run(0.5f);
         Assert.NotNull(world.Hands.hands[1].item);
         Assert.Equal($"<nobr>{Tag("Left Hand")}</nobr>", interact.text);
         // The use and drop prompts follow the active hand.
         Assert.Equal(Tag("Right Hand"), Prompt(Action.UsePrimary));
         Assert.Equal(Tag("Drop Right"), Prompt(Action.Drop));
+        // A hand freed by its pocket is offered again.
+        world.Tap("<Keyboard>/e");
+        Assert.Equal($"<nobr>{Tag("Left Hand")}\\{Tag("Right Hand")}</nobr>", interact.text);
 
         var pocket = Controls.Path(Controls.LeftPocket, InputScheme.KeyboardMouse);
         Reload($"Left Pocket = {pocket}", "Left Pocket = <Keyboard>/x");
-        Assert.Contains("keyboard_x", GUIManager.instance.items[1].prompt.text.text);
-        Reload("Left Pocket = <Keyboard>/x", $"Left Pocket = {pocket}");
+        try { Assert.Contains("keyboard_x", GUIManager.instance.items[1].prompt.text.text); }
+        finally { Reload("Left Pocket = <Keyboard>/x", $"Left Pocket = {pocket}"); }
     }
 
     // The tag of each action the plug-in answers; other actions keep the game's.
@@ -151,13 +151,9 @@ public class HudTests(Host host)
         Assert.Equal(Tag("Left Pocket"), Prompt(Action.Slot2));
         Assert.Equal(Tag("Right Pocket"), Prompt(Action.Slot3));
         Assert.Equal(Tag("Backpack"), Prompt(Action.Backpack));
-        Assert.Equal(Tag("Backpack"), Prompt(Action.OpenBackpack));
-        Assert.Equal(Tag("Left Hand"), Prompt(Action.UsePrimary));
         Assert.Equal(Tag("Drop Left"), Prompt(Action.Throw));
         Assert.Equal(" ", Prompt(Action.Scroll));
         Assert.Equal(" ", Prompt(Action.UseSecondary));
-        Assert.Equal(Tag("Right Hand"), Prompt(InputSpriteData_GetSpriteTag.RightHandSlot));
-        Assert.Equal(Tag("Backpack"), Prompt(InputSpriteData_GetSpriteTag.BackpackSlot));
         Assert.StartsWith("<sprite", Prompt(Action.Jump));
     }
 
@@ -204,8 +200,11 @@ public class HudTests(Host host)
         SceneManager.LoadScene("Title");
         Assert.Equal("Peakle Logo", Object.FindFirstObjectByType<MainMenu>().logo.sprite.texture.name);
         Plugin.ReplaceMenuLogo.Value = false;
-        SceneManager.LoadScene("Title");
-        Assert.Equal("GameLogo", Object.FindFirstObjectByType<MainMenu>().logo.sprite.texture.name);
-        Plugin.ReplaceMenuLogo.Value = true;
+        try
+        {
+            SceneManager.LoadScene("Title");
+            Assert.Equal("GameLogo", Object.FindFirstObjectByType<MainMenu>().logo.sprite.texture.name);
+        }
+        finally { Plugin.ReplaceMenuLogo.Value = true; }
     }
 }

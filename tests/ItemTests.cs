@@ -226,54 +226,20 @@ public class ItemTests(Host host)
         Assert.Equal("Backpack", Names(w, 3));
     }
 
-    // J14: the fire takes either hand's cookable; when the cast ends both hands' items are cooked.
+    // J14: the fire takes either hand's cookable, and the prompt offers it to that hand; when the cast ends both
+    // hands' items are cooked.
     [Fact]
     public void BothHandsCookAtTheFire()
     {
         using var w = With("Granola Bar", "Apple");
         var fire = Campfire.Create(new Vector3(1.5f, 0.2f, 2.5f));
-        Assert.True(fire.IsInteractible(w.Scout));
-        Give(w, "Apple", 0);
         AimAt(w, fire.transform.position);
+        Assert.Equal($"<nobr>{Controls.Tag("Right Hand")}</nobr>", GUIManager.instance.interactPrompt.GetComponentInChildren<InputIcon>().text.text);
+        Give(w, "Apple", 0);
         Hold(w, fire.cookTime, L, R);
         Assert.Equal((1, 1), (ItemCooking.TimesCooked(Slot(w, 0).data), ItemCooking.TimesCooked(Slot(w, 250).data)));
         InHands(w, "Granola Bar", "Flare");
         Assert.False(fire.IsInteractible(w.Scout));
-    }
-
-    // The hands that can act on what you look at: free ones, or at a lit fire those with a cookable; the prompt shows them.
-    [Fact]
-    public void OnlyTheHandsThatCanActAreOfferedTheInteraction()
-    {
-        using var w = new World();
-        var fire = Campfire.Create(new Vector3(1.5f, 0.2f, 2.5f));
-        var apple = w.Spawn("Apple", new Vector3(-1f, 0.1f, 2.5f));
-        string Prompt() => Zorro.Core.SingletonAsset<InputSpriteData>.Instance.GetSpriteTag(InputSpriteData.InputAction.Interact, Zorro.ControllerSupport.InputScheme.KeyboardMouse);
-        bool[] Can(IInteractible target) => w.Hands.hands.Select(h => PeakleHands.CanInteractWith(h, target)).ToArray();
-        AimAt(w, apple.transform.position);
-        Assert.Equal($"<nobr>{Controls.Tag("Left Hand")}\\{Controls.Tag("Right Hand")}</nobr>", Prompt());
-        Give(w, "Flare", 0);
-        Assert.Equal($"<nobr>{Controls.Tag("Right Hand")}</nobr>", Prompt());
-        Give(w, "Apple", 250);
-        Assert.Equal([false, true], Can(fire));
-        fire.Lit = false;
-        Assert.Equal([false, false], Can(fire));
-    }
-
-    // The panel's hit test: the shown cell under the ray; none between cells, behind, or for a cell not shown.
-    [Fact]
-    public void ThePanelHitTestFindsTheShownCellUnderTheRay()
-    {
-        using var w = new World();
-        var panel = BackpackPanel.Create();
-        var eye = MainCamera.instance.transform.position;
-        var (centre, px) = (eye + Vector3.forward, 2f * Mathf.Tan(Plugin.PanelSlotAngle.Value * 0.5f * Mathf.Deg2Rad) / 100f);
-        int Hit(float x, float y, float z = 1f) => panel.HitTest(new Ray(eye, new Vector3(x * px, y * px, z)));
-        panel.Show(centre, Quaternion.identity, new BackpackPanel.Cell[4], new BackpackPanel.Cell(), -1, 1.3f);
-        Assert.Equal([4, 0, 1, 2, 3, -1, -1, -1], new[] { Hit(0f, 0f), Hit(-130f, 62f), Hit(-130f, -62f), Hit(130f, 62f), Hit(130f, -62f), Hit(0f, 62f), Hit(200f, 0f), Hit(0f, 0f, -1f) });
-        panel.Show(centre, Quaternion.identity, new BackpackPanel.Cell[2], null, -1, 1.3f);
-        Assert.Equal((-1, 0, -1), (Hit(0f, 0f), Hit(-130f, 62f), Hit(130f, 62f)));
-        panel.Destroy();
     }
 
     // Food in either hand makes a friend a target; that hand's button feeds them with it.

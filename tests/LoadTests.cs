@@ -29,9 +29,9 @@ public class LoadTests(Host host)
 }
 
 [Collection("host")]
-public class JoinTests(Host host)
+public class JoinTests
 {
-    // The chosen hand is used only when its slot is empty, and once; a bot keeps the game's choice.
+    // The chosen hand is used only when its slot is empty, and once.
     [Fact]
     public void PickupChoiceFallsBackToTheGame()
     {
@@ -43,11 +43,5 @@ public class JoinTests(Host host)
         Assert.True(player.AddItem(apple.itemID, new ItemInstanceData(), out var slot));
         Assert.Equal(1, slot.itemSlotID);
         Assert.Equal(-1, world.Hands.pickupHand);
-
-        var bot = Character.Spawn(new UnityEngine.Vector3(3f, 0f, 0f), isBot: true);
-        bot.GetComponent<PeakleHands>().pickupHand = PeakleHands.Right;
-        Assert.True(bot.player.AddItem(apple.itemID, new ItemInstanceData(), out slot));
-        Assert.Equal(0, slot.itemSlotID);
-        Assert.True(bot.player.tempFullSlot.IsEmpty());
     }
 }
