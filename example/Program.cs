@@ -139,6 +139,7 @@ static class Program
             case ("afflict", 2) when w[1] == "faster": scout.refs.afflictions.AddAffliction(new Affliction_FasterBoi()); break;
             case ("afflict", 2) when w[1] == "infinite": scout.refs.afflictions.AddAffliction(new Affliction_InfiniteStamina()); break;
             case ("pass", 2) when w[1] == "out": scout.PassOut(); break;
+            case ("wake", 2) when w[1] == "up": scout.WakeUp(); break;
             case ("die", 1): scout.Die(); break;
             case ("room", 2) when w[1] == "create": PhotonNetwork.CreateRoom("peakle"); break;
             case ("room", 2) when w[1] == "join":

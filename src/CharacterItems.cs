@@ -49,7 +49,7 @@ static class CharacterItems_UpdateClimbingSpikeCount
             if (slot?.prefab == null) continue;
             var spike = slot.prefab.GetComponent<ClimbingSpikeComponent>();
             if (spike == null) continue;
-            if (slot.data.TryGetDataEntry(DataEntryKey.CurrentCharge, out IntItemData charge) && charge.Value > 0) continue;
+            if (slot.data.TryGetDataEntry(DataEntryKey.CurrentCharge, out IntItemData charge) && charge.Value <= 0) continue;
             count++;
             // The first spike found in slot order becomes the current one.
             if (__instance.currentClimbingSpikeComponent == null)

@@ -821,6 +821,7 @@ public class PeakleHands : MonoBehaviour
 
             useHand = null;
             dropHand = null;
+            pairHand = null;
             backpackHand = null;
             tabHeld = false;
             return;

@@ -98,6 +98,11 @@ public class HudTests(Host host)
         var cold = Find("Peakle Hand Ring L", "Peakle Affliction Cold");
         Assert.True(cold.enabled);
         Assert.Equal(0.2f, cold.fillAmount, 2);
+        // A new HUD canvas (a level change) gets rings with their segments again.
+        Object.Destroy(GUIManager.instance.gameObject);
+        GUIManager.Create();
+        world.Run(0.1f);
+        Assert.True(Find("Peakle Hand Ring L", "Peakle Affliction Cold").enabled);
 
         var gui = GUIManager.instance;
         var left = gui.items[0].transform.position;

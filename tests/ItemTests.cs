@@ -137,6 +137,20 @@ public class ItemTests(Host host)
         InHands(w, "Apple", "Backpack");
         Hold(w, 0.3f, D1, D3);
         Assert.Equal(",Backpack", Names(w, 0, 250));
+
+        // Passing out with both keys held: awake again, the drop keys still work.
+        InHands(w, "Apple", "Flare");
+        w.Press(D1);
+        w.Press(D3);
+        w.Run(0.2f);
+        w.Scout.PassOut();
+        w.Run(0.1f);
+        w.Release(D1);
+        w.Release(D3);
+        w.Scout.WakeUp();
+        w.Run(0.1f);
+        w.Tap(D3);
+        Assert.Equal(",", Names(w, 0, 250));
     }
 
     // J12: Swap Hands swaps the two hands' items and slots; not while an item is in use.
@@ -268,7 +282,9 @@ public class ItemTests(Host host)
         using var w = With("Apple", "Climbing Spike");
         var items = w.Scout.refs.items;
         (int, int) Spikes() => (w.Scout.data.climbingSpikeCount, items.currentClimbingSpikeItemSlot.itemSlotID);
-        Give(w, "Climbing Spike", 1);
+        var charged = new ItemInstanceData();
+        charged.GetOrAdd<IntItemData>(DataEntryKey.CurrentCharge).Value = 2;
+        Give(w, "Climbing Spike", 1, charged);
         Assert.Equal((2, 250), Spikes());
         Give(w, "Climbing Spike", 0);
         w.Hands.SetActiveHand(w.Hands.hands[1]);

@@ -208,7 +208,7 @@ public class CharacterItems : MonoBehaviour
         }
     }
 
-    // Climbing spikes in slots 0-2: how many, and the first one (spent ones, with a charge, do not count).
+    // Climbing spikes in slots 0-2: how many, and the first one (spent ones, with no charge left, do not count).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateClimbingSpikeCount()
     {
@@ -217,7 +217,7 @@ public class CharacterItems : MonoBehaviour
         foreach (var slot in character.player.itemSlots)
         {
             var spike = slot.IsEmpty() ? null : slot.prefab.GetComponent<ClimbingSpikeComponent>();
-            if (spike == null || slot.data.TryGetDataEntry(DataEntryKey.CurrentCharge, out IntItemData charge) && charge.Value > 0) continue;
+            if (spike == null || slot.data.TryGetDataEntry(DataEntryKey.CurrentCharge, out IntItemData charge) && charge.Value <= 0) continue;
             if (count++ == 0) (currentClimbingSpikeComponent, currentClimbingSpikeItemSlot) = (spike, slot);
         }
         character.data.climbingSpikeCount = count;
