@@ -25,17 +25,17 @@ static class InputSpriteData_GetSpriteTag
     /// <summary>Slot prompt actions to the controls that replace them.</summary>
     static readonly Dictionary<InputSpriteData.InputAction, string> SlotControls = new()
     {
-        [RightHandSlot] = "Right Hand",
-        [LeftHandSlot] = "Left Hand",
-        [LeftPocketSlot] = "Left Pocket",
-        [RightPocketSlot] = "Right Pocket",
-        [BackpackSlot] = "Backpack",
+        [RightHandSlot] = Controls.RightHand,
+        [LeftHandSlot] = Controls.LeftHand,
+        [LeftPocketSlot] = Controls.LeftPocket,
+        [RightPocketSlot] = Controls.RightPocket,
+        [BackpackSlot] = Controls.Backpack,
     };
 
     static bool Prefix(InputSpriteData __instance, InputSpriteData.InputAction action, InputScheme scheme, ref string __result)
     {
         // The control's tag, or a space when it has none.
-        string T(string name){ string t = Controls.Tag(__instance, name, scheme); return t.Length > 0 ? t : " "; }
+        string Tag(string name){ string t = Controls.Tag(__instance, name, scheme); return t.Length > 0 ? t : " "; }
         // Other schemes keep vanilla behaviour, slot prompts included.
         if (scheme != InputScheme.KeyboardMouse && scheme != InputScheme.Gamepad) return true; // keep no-control vanilla behaviour
 
@@ -45,7 +45,7 @@ static class InputSpriteData_GetSpriteTag
         // The slot prompts map to the controls that replace them.
         if (SlotControls.TryGetValue(action, out string slotControl))
         {
-            __result = T(slotControl);
+            __result = Tag(slotControl);
             if (__result.Length == 0) __result = " ";
             return false;
         }
@@ -54,7 +54,7 @@ static class InputSpriteData_GetSpriteTag
         if (hands == null) return true; // vanilla keys
 
         // With no active hand, prompts fall back to the left hand's keys.
-        bool rightHand = hands.ActiveHand?.id == 1;
+        bool rightHand = hands.ActiveHand?.id == PeakleHands.Right;
         switch (action)
         {
             // [Interact]: the hands that can act on the target, left then right,
@@ -69,35 +69,35 @@ static class InputSpriteData_GetSpriteTag
                 bool rightCan = PeakleHands.CanInteractWith(hands.hands[1], best);
                 // Both hands able gives "<nobr>L\R</nobr>" with each hand's tag, one gives just
                 // its tag, neither gives an empty span.
-                __result = "<nobr>" + (leftCan ? T("Left Hand") : "")
+                __result = "<nobr>" + (leftCan ? Tag(Controls.LeftHand) : "")
                     + (leftCan && rightCan ? @"\" : "")
-                    + (rightCan ? T("Right Hand") : "") + "</nobr>";
+                    + (rightCan ? Tag(Controls.RightHand) : "") + "</nobr>";
                 return false;
 
             // Using an item: the active hand's key.
             case InputSpriteData.InputAction.UsePrimary:
-                __result = T(rightHand ? "Right Hand" : "Left Hand");
+                __result = Tag(rightHand ? Controls.RightHand : Controls.LeftHand);
                 break;
 
             // Dropping or throwing: the active hand's drop key.
             case InputSpriteData.InputAction.Drop:
             case InputSpriteData.InputAction.Throw:
-                __result = T(rightHand ? "Drop Right" : "Drop Left");
+                __result = Tag(rightHand ? Controls.DropRight : Controls.DropLeft);
                 break;
 
             // Slot selection: the hand, pocket and backpack keys.
             case InputSpriteData.InputAction.Slot1:
-                __result = T("Left Hand");
+                __result = Tag(Controls.LeftHand);
                 break;
             case InputSpriteData.InputAction.Slot2:
-                __result = T("Left Pocket");
+                __result = Tag(Controls.LeftPocket);
                 break;
             case InputSpriteData.InputAction.Slot3:
-                __result = T("Right Pocket");
+                __result = Tag(Controls.RightPocket);
                 break;
             case InputSpriteData.InputAction.Backpack:
             case InputSpriteData.InputAction.OpenBackpack:
-                __result = T("Backpack");
+                __result = Tag(Controls.Backpack);
                 break;
             case InputSpriteData.InputAction.Scroll:
             case InputSpriteData.InputAction.ScrollButton:
@@ -106,10 +106,9 @@ static class InputSpriteData_GetSpriteTag
 
             // Feeding the hovered target with a consumable carried in either hand.
             case InputSpriteData.InputAction.UseSecondary:
-                PeakleHands.Hand feeding;
-                bool feedable = hands.FeedItem(out feeding) != null && Interaction.instance != null && Interaction.instance.hasValidTargetCharacter;
+                bool feedable = hands.FeedItem(out var feeding) != null && Interaction.instance != null && Interaction.instance.hasValidTargetCharacter;
                 // Shows the key of the hand holding the food, not of the active hand.
-                __result = feedable ? T(feeding.id == 1 ? "Right Hand" : "Left Hand") : " ";
+                __result = feedable ? Tag(feeding.id == PeakleHands.Right ? Controls.RightHand : Controls.LeftHand) : " ";
                 break;
 
             // Actions not handled here fall through to vanilla.

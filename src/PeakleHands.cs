@@ -113,7 +113,7 @@ public class PeakleHands : MonoBehaviour
             character.refs.backpackHandler == null)
             return null;
 
-        return character.refs.backpackHandler.activeBackpackVisuals!;
+        return character.refs.backpackHandler.activeBackpackVisuals;
     }
 
     private static bool IsRocket(BackpackOnBackVisuals visuals) =>
@@ -147,7 +147,7 @@ public class PeakleHands : MonoBehaviour
     {
         var worn = OwnWornVisuals();
 
-        tabHeld = Controls.Held("Backpack");
+        tabHeld = Controls.Held(Controls.Backpack);
         var looked = Interaction.instance != null ? Interaction.instance.bestInteractable : null;
 
         if (UpdateCarry(tabHeld, looked))
@@ -315,10 +315,10 @@ public class PeakleHands : MonoBehaviour
         if (data.itemSlots == null || backpackSlot >= data.itemSlots.Length) return;
 
         var from = data.itemSlots[backpackSlot];
-        var hand = character.player.GetItemSlot(handSlot);
-        if (from == null || from.IsEmpty() || hand == null || !hand.IsEmpty()) return;
+        var to = character.player.GetItemSlot(handSlot);
+        if (from == null || from.IsEmpty() || to == null || !to.IsEmpty()) return;
 
-        hand.SetItem(from.prefab, from.data);
+        to.SetItem(from.prefab, from.data);
         from.EmptyOut();
         pv.RPC("SetItemInstanceDataRPC", RpcTarget.Others, item.data);
         item.GetComponent<ItemBackpackVisuals>()?.RefreshVisuals();
@@ -645,11 +645,11 @@ public class PeakleHands : MonoBehaviour
     // Others holding on to this character: they pull it along while they're anchored
     private void ApplyDrags(float dt)
     {
-        foreach (var drag in Character.AllCharacters)
+        foreach (var holder in Character.AllCharacters)
         {
-            if (drag == null || drag == character) continue;
+            if (holder == null || holder == character) continue;
 
-            var theirs = HandsOf.Get(drag);
+            var theirs = HandsOf.Get(holder);
             if (theirs == null) continue;
 
             foreach (var hand in theirs.hands)
@@ -666,9 +666,9 @@ public class PeakleHands : MonoBehaviour
                 if (!theirs.Anchored) continue;
                 character.LimitFalling();
 
-                var anchor = drag.GetBodypart(BodypartType.Torso).Rig.position +
-                             drag.data.lookDirection * (Plugin.DragHoldDistance.Value * Scale) +
-                             drag.data.lookDirection_Right * (hand.Side * 0.2f * Scale);
+                var anchor = holder.GetBodypart(BodypartType.Torso).Rig.position +
+                             holder.data.lookDirection * (Plugin.DragHoldDistance.Value * Scale) +
+                             holder.data.lookDirection_Right * (hand.Side * 0.2f * Scale);
                 var grip = hand.targetPart.transform.TransformPoint(hand.targetLocal);
 
                 // Toward a spot in front of the holder, scaled down by the scout's mass
@@ -779,14 +779,14 @@ public class PeakleHands : MonoBehaviour
 
         var left = hands[0];
         var right = hands[1];
-        left.down = active && Controls.Down("Left Hand");
-        left.held = active && Controls.Held("Left Hand");
-        left.up = Controls.Up("Left Hand");
-        right.down = active && Controls.Down("Right Hand");
-        right.held = active && Controls.Held("Right Hand");
-        right.up = Controls.Up("Right Hand");
+        left.down = active && Controls.Down(Controls.LeftHand);
+        left.held = active && Controls.Held(Controls.LeftHand);
+        left.up = Controls.Up(Controls.LeftHand);
+        right.down = active && Controls.Down(Controls.RightHand);
+        right.held = active && Controls.Held(Controls.RightHand);
+        right.up = Controls.Up(Controls.RightHand);
 
-        if (active && Hanging && Controls.Held("Hold Still"))
+        if (active && Hanging && Controls.Held(Controls.HoldStill))
             input.crouchIsPressed = true;
 
         // Start from a clean slate, then hand the buttons back to the game
@@ -848,14 +848,14 @@ public class PeakleHands : MonoBehaviour
             }
         }
 
-        if (scrollable && Controls.Down("Left Pocket")) TryPocket(left);
-        if (scrollable && Controls.Down("Right Pocket")) TryPocket(right);
-        if (Controls.Down("Swap Hands")) TrySwapHands();
+        if (scrollable && Controls.Down(Controls.LeftPocket)) TryPocket(left);
+        if (scrollable && Controls.Down(Controls.RightPocket)) TryPocket(right);
+        if (Controls.Down(Controls.SwapHands)) TrySwapHands();
 
         if (!HandlePairThrow())
         {
-            HandleDropKey(left, "Drop Left");
-            HandleDropKey(right, "Drop Right");
+            HandleDropKey(left, Controls.DropLeft);
+            HandleDropKey(right, Controls.DropRight);
         }
 
         foreach (var hand in hands)
@@ -1130,7 +1130,7 @@ public class PeakleHands : MonoBehaviour
                 return false;
 
             var other = hands[1 - dropHand.id];
-            if (!Controls.Held(other.id == Left ? "Drop Left" : "Drop Right") ||
+            if (!Controls.Held(other.id == Left ? Controls.DropLeft : Controls.DropRight) ||
                 other.item == null || !other.item.UIData.canDrop || other.item.progress > 0f ||
                 other.item is Backpack)
                 return false;
@@ -1138,8 +1138,8 @@ public class PeakleHands : MonoBehaviour
             pairHand = other;
         }
 
-        var here = dropHand.id == Left ? "Drop Left" : "Drop Right";
-        var there = pairHand.id == Left ? "Drop Left" : "Drop Right";
+        var here = dropHand.id == Left ? Controls.DropLeft : Controls.DropRight;
+        var there = pairHand.id == Left ? Controls.DropLeft : Controls.DropRight;
 
         // The game only charges; the throw itself is done here
         input.dropWasPressed = input.dropWasReleased = false;
@@ -1159,7 +1159,7 @@ public class PeakleHands : MonoBehaviour
         items.pressedDrop = false;
 
         // The throw animation only for a charged throw
-        if (charge > SlipGrip && character.refs.animations != null)
+        if (charge > 0.1f && character.refs.animations != null)
             character.refs.animations.throwTime = 0.125f;
 
         items.EquipSlot(Zorro.Core.Optionable<byte>.None);
@@ -1326,7 +1326,7 @@ public class PeakleHands : MonoBehaviour
             hand.anchorSync -= dt;
             if (hand.anchorSync <= 0f && (point - hand.point).sqrMagnitude > 0.0004f) // 2 cm
             {
-                hand.anchorSync = SlipGrip;
+                hand.anchorSync = 0.1f;
                 view.RPC("RPCA_PeakleMoveHold", RpcTarget.Others, (byte)hand.id, point, hand.normal);
             }
             hand.point = point;
@@ -1349,11 +1349,11 @@ public class PeakleHands : MonoBehaviour
     private void GrabJump()
     {
         var both = HangingCount == 2;
-        var carry = both ? 0.48f : 1f; // one hand 1.0, both together 0.48
+        var cost = both ? 0.48f : 1f; // one hand 1.0, both together 0.48
 
         foreach (var hand in hands)
             if (hand.grabbing)
-                hand.grip -= 1f * carry;
+                hand.grip -= 1f * cost;
 
         var dir = ClimbDir().normalized * (0.080000006f * Plugin.JumpStrength.Value);
         view.RPC("RPCA_PeakleGrabJump", RpcTarget.All, dir);
@@ -1364,14 +1364,14 @@ public class PeakleHands : MonoBehaviour
     {
         if (BodyGrounded) return Vector3.up;
 
-        var hit = body.hitNormal;
-        var direction = body.hasHit ? Vector3.ProjectOnPlane(Vector3.up, hit).normalized : Vector3.up;
+        var normal = body.hitNormal;
+        var direction = body.hasHit ? Vector3.ProjectOnPlane(Vector3.up, normal).normalized : Vector3.up;
 
-        if (body.hasHit && Vector3.Angle(Vector3.down, hit) < 10f)
+        if (body.hasHit && Vector3.Angle(Vector3.down, normal) < 10f)
             return Vector3.down * 0.15f;
 
         if (direction != Vector3.up)
-            direction += hit * SlipGrip;
+            direction += normal * 0.1f;
 
         return direction;
     }
@@ -1539,7 +1539,7 @@ public class PeakleHands : MonoBehaviour
 
             hand.grip = Mathf.Clamp(hand.grip, 0f, maximum);
 
-            if (hand.grabbing && hand.grip <= SlipGrip && hand.grabWait < SlipGrip)
+            if (hand.grabbing && hand.grip <= SlipGrip && hand.grabWait < 0.1f)
             {
                 view.RPC("RPCA_PeakleRelease", RpcTarget.All, (byte)hand.id);
                 hand.grabWait = 1f;
@@ -1672,10 +1672,10 @@ public class PeakleHands : MonoBehaviour
         if (syncer == null || syncer.RemoteValue.IsNone) return;
 
         var velocity = character.data.avarageVelocity;
-        var tail = (Vector3)syncer.RemoteValue.Value.hipLocation +
+        var target = (Vector3)syncer.RemoteValue.Value.hipLocation +
                    velocity * Mathf.Min(syncer.sinceLastPackageUpdate, 0.25f);
         var current = character.GetBodypart(BodypartType.Hip).Rig.position;
-        character.refs.ragdoll.MoveAllRigsInDirection((tail - current) * Mathf.Clamp01(dt * 15f));
+        character.refs.ragdoll.MoveAllRigsInDirection((target - current) * Mathf.Clamp01(dt * 15f));
 
         foreach (var part in character.refs.ragdoll.partList)
             if (!part.Rig.isKinematic)
@@ -1740,7 +1740,7 @@ public class PeakleHands : MonoBehaviour
             hand.slideSync -= dt;
             if (hand.slideSync <= 0f || hand.slide <= 0f)
             {
-                hand.slideSync = SlipGrip;
+                hand.slideSync = 0.1f;
                 view.RPC("RPCA_PeakleMoveHold", RpcTarget.Others, (byte)hand.id, hand.point, hand.normal);
             }
         }
@@ -1799,23 +1799,23 @@ public class PeakleHands : MonoBehaviour
             if (hand.grabbing && (hand.kind == HoldKind.Rope || hand.kind == HoldKind.Vine))
                 drag = Mathf.Max(drag, 8f * Plugin.RopeDrag.Value);
 
-        var ropeDir = ClimbDir();
+        var climbDir = ClimbDir();
 
         // Facing a wall close up, pushing forward climbs along it
         Vector3 wish;
         if (Physics.Raycast(MainCamera.instance.transform.position, data.lookDirection_Flat.normalized,
             0.75f * scale, HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap)))
         {
-            wish = right * (input.x * 0.5f) + input.y * Vector3.Lerp(look, -ropeDir, 0.3f).normalized;
+            wish = right * (input.x * 0.5f) + input.y * Vector3.Lerp(look, -climbDir, 0.3f).normalized;
         }
         else
         {
-            wish = right * (input.x * 0.5f) + input.y * (look + ropeDir);
+            wish = right * (input.x * 0.5f) + input.y * (look + climbDir);
         }
 
         const float handLength = 2.5f; // the arm's comfortable reach
-        var pair = Vector3.zero;
-        var gravity = Vector3.Dot(look, Vector3.up);
+        var pull = Vector3.zero;
+        var lookUp = Vector3.Dot(look, Vector3.up);
         foreach (var hand in hands)
         {
             if (!hand.grabbing) continue;
@@ -1832,21 +1832,21 @@ public class PeakleHands : MonoBehaviour
                     view.RPC("RPCA_PeakleRelease", RpcTarget.All, (byte)hand.id);
             }
 
-            pair += offset;
+            pull += offset;
             if (body.hitNormal != Vector3.zero)
-                pair += body.hitNormal * 0.09f;
+                pull += body.hitNormal * 0.09f;
 
-            var speed = gravity >= 0f
+            var speed = lookUp >= 0f
                 ? Mathf.Clamp(input.y * 0.015f, 0f, 0.02f)
-                : Mathf.Clamp(Mathf.Lerp(input.y, -input.y, Mathf.Abs(gravity)) * 0.015f, 0f, 0.02f);
-            if (gravity > 0.5f)
+                : Mathf.Clamp(Mathf.Lerp(input.y, -input.y, Mathf.Abs(lookUp)) * 0.015f, 0f, 0.02f);
+            if (lookUp > 0.5f)
                 speed *= 1f + climbModifier;
             if (hand.surface != null)
                 speed *= hand.surface.onlySlideDown ? 0f : Mathf.Max(hand.surface.speedMultiplier, 0f);
 
-            velocity.x += ropeDir.x * speed * dt;
-            velocity.y = Mathf.Lerp(velocity.y, speed * ropeDir.y, dt * 8f * Mathf.Clamp(hand.holdTime, 0f, 2f));
-            velocity.z += ropeDir.z * speed * dt;
+            velocity.x += climbDir.x * speed * dt;
+            velocity.y = Mathf.Lerp(velocity.y, speed * climbDir.y, dt * 8f * Mathf.Clamp(hand.holdTime, 0f, 2f));
+            velocity.z += climbDir.z * speed * dt;
 
             // Sliding blends toward the fall along the surface
             if (hand.slide > 0f)
@@ -1862,7 +1862,7 @@ public class PeakleHands : MonoBehaviour
         }
 
         // One drag for both hands
-        velocity += (wish * (0.85f * (1f + climbModifier)) + pair * 1.5f) * dt
+        velocity += (wish * (0.85f * (1f + climbModifier)) + pull * 1.5f) * dt
                     * 0.15f;
         velocity = ApplyDrag(velocity, drag, dt);
         body.vel = velocity;
@@ -2095,7 +2095,7 @@ public class PeakleHands : MonoBehaviour
     {
         var data = character.data;
         return character.GetBodypart(BodypartType.Torso).Rig.position + data.lookDirection * 0.75f +
-               data.lookDirection_Right * (hand.Side * 0.18f) - data.lookDirection_Up * SlipGrip;
+               data.lookDirection_Right * (hand.Side * 0.18f) - data.lookDirection_Up * 0.1f;
     }
 
     private static void MakeCarried(Item item)
