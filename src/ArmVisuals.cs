@@ -24,7 +24,7 @@ internal static class ArmVisuals
     /// with its own rotation.</summary>
     private static void StretchArm(Character character, PeakleHands.Hand hand, Vector3 target)
     {
-        bool left = hand.id == 0;
+        bool left = hand.id == PeakleHands.Left;
         Transform shoulder = character.GetBodypartRig(left ? BodypartType.Arm_L : BodypartType.Arm_R).transform;
         Transform elbow = character.GetBodypartRig(left ? BodypartType.Elbow_L : BodypartType.Elbow_R).transform;
         Transform hold = character.GetBodypartRig(left ? BodypartType.Hand_L : BodypartType.Hand_R).transform;

@@ -169,11 +169,11 @@ internal class BackpackPanel
         var aroundCells = new Cell[Mathf.Clamp(slotCount, 0, 4)];
         for (int i = 0; i < aroundCells.Length; i++)
         {
-            var it = data?.itemSlots[i];
-            if (it == null || it.IsEmpty()) continue;
-            aroundCells[i].prefab = it.prefab;
-            aroundCells[i].data = it.data;
-            aroundCells[i].icon = it.prefab.UIData.GetIcon();
+            var slot = data?.itemSlots[i];
+            if (slot == null || slot.IsEmpty()) continue;
+            aroundCells[i].prefab = slot.prefab;
+            aroundCells[i].data = slot.data;
+            aroundCells[i].icon = slot.prefab.UIData.GetIcon();
         }
         Show(worldCenter, worldFacing, aroundCells, middle, hovered, spread);
     }
@@ -207,7 +207,7 @@ internal class BackpackPanel
         float iconScale = Screen.height * Mathf.Tan(Plugin.PanelSlotAngle.Value * 0.5f * Mathf.Deg2Rad)
                           / Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
         // The floor keeps the division below finite.
-        float counter = Mathf.Max(hud.scaleFactor, 0.0001f);
+        float scaleFactor = Mathf.Max(hud.scaleFactor, 0.0001f);
 
         int nAround = Mathf.Clamp(aroundCells.Length, 0, 4);
         for (int i = 0; i < slots.Length; i++)
@@ -222,8 +222,8 @@ internal class BackpackPanel
             if (Vector3.Angle(cam.transform.forward, w - cam.transform.position) > 70f) isSlot = false;
             shown[i] = isSlot;
 
-            bool root = ui.rt.gameObject.activeSelf;
-            if (root != isSlot) ui.rt.gameObject.SetActive(isSlot);
+            bool active = ui.rt.gameObject.activeSelf;
+            if (active != isSlot) ui.rt.gameObject.SetActive(isSlot);
             if (!isSlot)
             {
                 // Names live under their own container, so hiding a slot's root does not hide its
@@ -238,7 +238,7 @@ internal class BackpackPanel
             // The hovered slot is drawn 15% larger; the name sits below the icon at the same scale.
             bool hover = i == hovered;
             // With 164 px and a scale factor of 1, s is 1.64, and 1.886 when hovered.
-            float s = iconScale / counter / SlotPx * (hover ? 1.15f : 1f);
+            float s = iconScale / scaleFactor / SlotPx * (hover ? 1.15f : 1f);
             ui.rt.localScale = Vector3.one * s;
             // The name sits 0.8 slot-widths below the icon centre.
             var pos = (Vector3)(local + new Vector2(0f, -SlotPx * 0.8f * s));
@@ -254,7 +254,7 @@ internal class BackpackPanel
     {
         ui.fill.color = hover ? HoverFill : FillColor;
 
-        ui.outline.enabled = Plugin.SlotOrbs.Value;
+        ui.outline.enabled = Plugin.SlotOutlines.Value;
         ui.outline.color = hover ? Yellow : Color.white;
 
         var icon = cell.icon;

@@ -31,20 +31,20 @@ static class Campfire_Interact_CastFinished
         var hands = interactor != null ? HandsOf.Get(interactor) : null;
         if (hands == null || !__instance.Lit) return;
 
-        var items = __instance.currentlyCookingItem;
+        var fireItem = __instance.currentlyCookingItem;
         // Set when one hand holds the fire's own item; that item is then left to vanilla to
         // finish.
         bool adopted = false;
         foreach (var item in hands.CookingItems())
         {
-            if (item == items) adopted = true;
+            if (item == fireItem) adopted = true;
             else item.GetComponent<ItemCooking>()?.FinishCooking();
         }
         // An item neither hand holds any more is not finished: its visuals are cancelled and the
         // fire forgets it before vanilla runs.
-        if (items != null && !adopted)
+        if (fireItem != null && !adopted)
         {
-            items.GetComponent<ItemCooking>()?.CancelCookingVisuals();
+            fireItem.GetComponent<ItemCooking>()?.CancelCookingVisuals();
             __instance.currentlyCookingItem = null;
         }
     }

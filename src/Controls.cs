@@ -51,17 +51,17 @@ internal static class Controls
         {
             // If the file already holds a value for this key, that value is used; the default here
             // applies only when the key is absent.
-            ConfigEntry<string> k = config.Bind(
+            ConfigEntry<string> keyboardEntry = config.Bind(
                 "Controls - Keyboard", name, keyboard,
                 detail);
-            ConfigEntry<string> g = config.Bind(
+            ConfigEntry<string> gamepadEntry = config.Bind(
                 "Controls - Gamepad", name, gamepad,
                 detail);
 
             // A change to either device's binding rebuilds the whole map, not just that action.
-            k.SettingChanged += (_, _) => Rebuild();
-            g.SettingChanged += (_, _) => Rebuild();
-            entries[name] = (k, g);
+            keyboardEntry.SettingChanged += (_, _) => Rebuild();
+            gamepadEntry.SettingChanged += (_, _) => Rebuild();
+            entries[name] = (keyboardEntry, gamepadEntry);
         }
     }
 
@@ -104,7 +104,7 @@ internal static class Controls
         }
 
         // An unknown name gives null rather than throwing.
-        return actions.TryGetValue(name, out InputAction? action2) ? action2 : null;
+        return actions.TryGetValue(name, out InputAction? found) ? found : null;
     }
 
     private static void AddBinding(InputAction action, string path)

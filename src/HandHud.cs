@@ -100,7 +100,7 @@ internal static class HandHud
         float max = Mathf.Max(character.GetMaxStamina(), 0.0001f);
         // hands[0] is the left hand and hands[1] the right.
         var (left, right) = (owner.hands[0], owner.hands[1]);
-        bool debug = Plugin.ShowDebugHud.Value;
+        bool showRings = Plugin.ShowGripRings.Value;
 
         // The rings at the hands and the ones at the crosshair are scaled apart.
         handLeft!.rt.localScale = handRight!.rt.localScale = Vector3.one * Plugin.RingScale.Value;
@@ -109,11 +109,11 @@ internal static class HandHud
         // 1.4 times the crosshair ring, the same factor Build uses.
         carryRing!.rt.localScale = Vector3.one * Plugin.CrosshairRingScale.Value * 1.4f;
 
-        DrawRing(handLeft!, left, max, 1f, debug && Showing(left, max), HandScreenPoint(character, left));
-        DrawRing(handRight!, right, max, 1f, debug && Showing(right, max), HandScreenPoint(character, right));
+        DrawRing(handLeft!, left, max, 1f, showRings && Showing(left, max), HandScreenPoint(character, left));
+        DrawRing(handRight!, right, max, 1f, showRings && Showing(right, max), HandScreenPoint(character, right));
 
         // Each hand's grip also shows as half a ring at the crosshair, turning red as it runs low.
-        bool renderHalves = debug && (Showing(left, max) || Showing(right, max));
+        bool renderHalves = showRings && (Showing(left, max) || Showing(right, max));
         // The crosshair is taken as the screen centre, e.g. (960, 540) at 1920×1080.
         Vector2 crosshair = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
 
@@ -126,8 +126,8 @@ internal static class HandHud
 
         // Each grab dot sits beside the crosshair, left and right.
         float offset = Plugin.GrabDotOffset.Value;
-        DrawDot(dotLeft!, debug && left.grabbing, crosshair + new Vector2(-offset, 0f));
-        DrawDot(dotRight!, debug && right.grabbing, crosshair + new Vector2(offset, 0f));
+        DrawDot(dotLeft!, showRings && left.grabbing, crosshair + new Vector2(-offset, 0f));
+        DrawDot(dotRight!, showRings && right.grabbing, crosshair + new Vector2(offset, 0f));
     }
 
     // The carry prompt below the crosshair, and a ring at the crosshair that fills while the
@@ -304,18 +304,18 @@ internal static class HandHud
         float cursor = Mathf.Clamp01(max);
 
         // Each segment starts where the one before it stopped.
-        for (int i = 0; i < ring!.segments.Length; i++)
+        for (int i = 0; i < ring.segments.Length; i++)
         {
             Image segment = ring.segments[i];
             // Each status is clipped to the room left in the turn. For example, at max 0.7,
             // statuses 0.2 and 0.3 fill 0.7–0.9, and then only 0.1 more.
-            float grip = Mathf.Min(Mathf.Max(afflictions.GetCurrentStatus(barAfflictions![i].afflictionType), 0f), 1f - cursor);
+            float status = Mathf.Min(Mathf.Max(afflictions.GetCurrentStatus(barAfflictions![i].afflictionType), 0f), 1f - cursor);
 
-            segment.enabled = grip > 0.001f;
+            segment.enabled = status > 0.001f;
             if (!segment.enabled)
                 continue;
 
-            segment.fillAmount = grip * portion;
+            segment.fillAmount = status * portion;
 
             // This turns the segment so its start lands on the cursor. For example, cursor 0.5 on
             // a full ring gives 180°, with the sign following the fill direction.
@@ -326,7 +326,7 @@ internal static class HandHud
             color.a *= ring.shown;
             segment.color = color;
 
-            cursor += grip;
+            cursor += status;
         }
     }
 

@@ -4,9 +4,9 @@ namespace Peakle;
 
 internal class HostSetting
 {
-    public readonly BepInEx.Configuration.ConfigEntry<float> Entry;
+    public readonly ConfigEntry<float> Entry;
     public readonly int Index;
-    public HostSetting(BepInEx.Configuration.ConfigEntry<float> entry, int index)
+    public HostSetting(ConfigEntry<float> entry, int index)
     {
         Entry = entry;
         Index = index;

@@ -41,7 +41,7 @@ static class MainCameraMovement_CharacterCam
         // At weight 0 the vanilla camera position is left untouched.
         if (hands.camWeight > 0)
         {
-            var camTransform = ((Component)__instance).transform;
+            var camTransform = __instance.transform;
             camTransform.position = Vector3.Lerp(camTransform.position, target, Mathf.SmoothStep(0f, 1f, hands.camWeight));
         }
     }

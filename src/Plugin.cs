@@ -28,7 +28,7 @@ public class Plugin : BaseUnityPlugin
     internal static HostSetting RopeDrag = null!;
     internal static HostSetting SlideMinFallSpeed = null!, SlideGripPerMetre = null!, SlideDamping = null!, SlideDeceleration = null!;
     internal static HostSetting WetSlideSpeed = null!, SlideOnlySpeed = null!, WorldPushStrength = null!;
-    internal static ConfigEntry<bool> ShowDebugHud = null!, ReplaceMenuLogo = null!, StretchArms = null!, SlotOrbs = null!;
+    internal static ConfigEntry<bool> ShowGripRings = null!, ReplaceMenuLogo = null!, StretchArms = null!, SlotOutlines = null!;
     internal static ConfigEntry<float> RingScale = null!, CrosshairRingScale = null!, GrabDotScale = null!, GrabDotOffset = null!;
     internal static ConfigEntry<float> HandSlotGap = null!, HandSlotHeight = null!;
     internal static HostSetting DragHoldDistance = null!;
@@ -65,7 +65,7 @@ public class Plugin : BaseUnityPlugin
         ReplaceMenuLogo = Config.Bind("Visual", "Peakle Menu Logo", true,
             "Show the Peakle logo instead of PEAK's on the main menu.");
 
-        ShowDebugHud = Config.Bind("HUD", "Grip Rings", true, "Show each hand's grip rings (on the hands and around the crosshair).");
+        ShowGripRings = Config.Bind("HUD", "Grip Rings", true, "Show each hand's grip rings (on the hands and around the crosshair).");
         RingScale = Number("HUD", "Hand Ring Size", 0.5f, 0.1f, 2f, "Size of the grip ring on each hand, relative to PEAK's crosshair progress ring.");
         CrosshairRingScale = Number("HUD", "Crosshair Ring Size", 0.4f, 0.1f, 2f, "Size of the split grip ring around the crosshair (left half = left hand, right half = right hand).");
         GrabDotScale = Number("HUD", "Grab Dot Size", 0.12f, 0.02f, 1f, "Size of the dot beside the crosshair that shows a hand is holding on to something.");
@@ -74,7 +74,7 @@ public class Plugin : BaseUnityPlugin
         HandSlotHeight = Number("HUD", "Hand Slot Height", 0.09f, 0f, 0.5f, "Height of the hand slots above the bottom of the screen (fraction of screen height).");
         PanelSlotAngle = Number("Backpack", "Slot Size", 7f, 2f, 20f,
             "Size of a floating backpack slot, in degrees of view (they look the same size near or far).");
-        SlotOrbs = Config.Bind("Backpack", "Slot Outlines", true,
+        SlotOutlines = Config.Bind("Backpack", "Slot Outlines", true,
             "Draw the white outline around each floating backpack slot.");
         TabDistance = Number("Backpack", "Tab Distance", 0.75f, 0.3f, 2f, "How far in front of your eyes Tab shows your backpack (m).");
         // Controls are bound before patching for the same reason as the settings.
